@@ -1050,7 +1050,7 @@ public class BiosManager : MonoBehaviour
     /// Two steps: state -1 sends the command, and state 0 runs on the next frame after the reply
     /// has ended.
     /// </summary>
-    public void DoBiosRequest(string cmd, bool binary)
+    public void DoBiosRequest(string cmd, bool binary = false)
     {
         if (isCMDRequest)
             return;

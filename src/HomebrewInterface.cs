@@ -835,7 +835,7 @@ public class HomebrewInterface : MonoBehaviour
                     // Files are keyed by their bare name, so equally named files from different
                     // folders overwrite each other and the last one wins.
                     string target = System.IO.Path.Combine(zdir, entry.Name);
-                    entry.ExtractToFile(target, true);
+                    System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, target, true);
                     files[entry.Name] = target;
                 }
             }
