@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine.Events;
+#pragma warning disable SYSLIB0050 // NotSerialized is the field flag the engine reads
 
 namespace UnityEngine
 {

@@ -13,7 +13,11 @@ namespace UnityEngine
 {
 	[AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-	public class RequireComponent : Attribute { public RequireComponent(Type t) { } }
+	public class RequireComponent : Attribute
+	{
+		public Type m_Type0;
+		public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+	}
 
 	public class Object
 	{
@@ -109,6 +113,8 @@ namespace UnityEngine
 				if (!(transform is RectTransform)) UseRectTransform();
 				if (t == typeof(RectTransform)) return transform;
 			}
+			foreach (RequireComponent r in t.GetCustomAttributes(typeof(RequireComponent), true))
+				if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
 			Component c = (Component)Activator.CreateInstance(t);
 			Attach(c);
 			if (activeInHierarchy) Lifecycle.Activate(c);
@@ -181,6 +187,11 @@ namespace UnityEngine
 
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
+			if (!gameObject.activeInHierarchy)
+			{
+				Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
+				return null;
+			}
 			Coroutine c = new Coroutine { owner = this };
 			c.stack.Push(routine);
 			routines.Add(c);
@@ -383,13 +394,12 @@ namespace UnityEngine
 		static Stopwatch clock = Stopwatch.StartNew();
 		static double lastFrame = -1;
 
-		/// <summary>Runs one frame: pending Starts, Updates, coroutines, LateUpdates, then the Destroys.</summary>
+		/// <summary>Runs one frame: pending Starts, Updates, coroutines, then the Destroys.</summary>
 		public static void Frame()
 		{
 			double now = clock.Elapsed.TotalSeconds;
 			float dt = lastFrame < 0 ? 1f / FrameRate() : (float)(now - lastFrame);
 			lastFrame = now;
-			Time.unscaledDeltaTime = dt;
 			Time.deltaTime = Math.Min(dt, Time.maximumDeltaTime);
 			Time.time += Time.deltaTime;
 			Time.frameCount++;
@@ -411,8 +421,6 @@ namespace UnityEngine
 			foreach (Coroutine c in coroutines.ToArray())
 				if (!c.done && (c.owner == null || !c.owner.destroyed)) c.Step();
 			coroutines.RemoveAll(c => c.done || (c.owner != null && c.owner.destroyed));
-			foreach (MonoBehaviour m in Behaviours())
-				if (m.started && m.isActiveAndEnabled && !m.destroyed) Lifecycle.Send(m, "LateUpdate");
 			FlushDestroys();
 		}
 

@@ -11,7 +11,6 @@ namespace UnityEngine
 	public static class Time
 	{
 		public static float deltaTime { get; internal set; }
-		public static float unscaledDeltaTime { get; internal set; }
 		public static float time { get; internal set; }
 		public static int frameCount { get; internal set; }
 		public static float maximumDeltaTime = 1f / 3f;
