@@ -40,7 +40,7 @@ namespace UnityEngine
 		// Removal happens at the end of the frame, as the engine does it.
 		public static void Destroy(Object obj)
 		{
-			if (obj is GameObject || obj is Component) EngineHost.destroyQueue.Add(obj);
+			if (obj is GameObject || obj is Component) lock (EngineHost.destroyQueue) EngineHost.destroyQueue.Add(obj);
 			else if (!ReferenceEquals(obj, null)) obj.destroyed = true;
 		}
 
@@ -426,17 +426,18 @@ namespace UnityEngine
 
 		internal static void FlushDestroys()
 		{
-			while (destroyQueue.Count > 0)
+			while (true)
 			{
-				Object[] q = destroyQueue.ToArray();
-				destroyQueue.Clear();
+				Object[] q;
+				lock (destroyQueue) { q = destroyQueue.ToArray(); destroyQueue.Clear(); }
+				if (q.Length == 0) return;
 				foreach (Object o in q)
 				{
 					if (o.destroyed) continue;
 					if (o is GameObject g)
 					{
 						Lifecycle.Kill(g);
-						if (g.transform.parent != null) g.transform.parent.children.Remove(g.transform);
+						g.transform.up?.children.Remove(g.transform);
 						roots.Remove(g);
 					}
 					else if (o is Component c)
