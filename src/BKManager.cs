@@ -209,6 +209,7 @@ public class BKManager : MonoBehaviour {
     }
 
     public void SetComSpeed(int speed) {
+        configManager.GetComponent<ConfigManager>().SetComSpeed(speed);
     }
 
     /// <summary>

@@ -176,6 +176,8 @@ public class BKResources {
     /// </summary>
     public const string WiFiDeviceName = "BitKit2 WiFi";
     public const string WiFiAddress = "192.168.4.1";
+    // host[:port] of a board on this machine; TCPInterface prefers it when it names a loopback host
+    public static readonly string BoardAddress = Environment.GetEnvironmentVariable("BOARD_ADDRESS");
 
     /// <summary>
     /// ShowWifiDialog joins WiFiConnect1 and WiFiConnect2 with no separator, which is why the first

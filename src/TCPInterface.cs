@@ -1,0 +1,118 @@
+/*
+ * The WiFi link: a raw TCP connection to the board at BKResources.WiFiAddress and WiFiPort, or at
+ * BKResources.BoardAddress when that names this machine. ConnectDevice connects on a thread, which
+ * then stays as the receive thread: each read becomes one queued chunk, and the data callback runs
+ * right after. TCP has no scan; PairDevice connects by the fixed WiFi device name.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+
+public class TCPInterface : MonoBehaviour, IComInterface {
+
+    private TcpClient client;
+    private NetworkStream ns;
+    private volatile bool connected;
+    private Action onData;
+    private readonly ConcurrentQueue<byte[]> chunks = new ConcurrentQueue<byte[]>();
+
+    public IComInterface GetInstance() {
+        return this;
+    }
+
+    public void SendByte(byte b) {
+        SendData(new byte[] { b });
+    }
+
+    public void SendData(byte[] data) {
+        try {
+            ns.Write(data, 0, data.Length);
+        } catch (Exception e) {
+            Debug.Log("TCP send: " + e.Message);
+            Disconnect();
+        }
+    }
+
+    public void SendString(string s) {
+        SendData(Encoding.ASCII.GetBytes(s));
+    }
+
+    public byte[] Read() {
+        byte[] chunk;
+        return chunks.TryDequeue(out chunk) ? chunk : null;
+    }
+
+    public string ReadString() {
+        byte[] chunk = Read();
+        return chunk == null ? string.Empty : Encoding.Latin1.GetString(chunk);
+    }
+
+    public bool Available() {
+        return !chunks.IsEmpty;
+    }
+
+    public void SetOnDataCallback(Action callback) {
+        onData = callback;
+    }
+
+    public void ScanDevices() { }
+
+    public bool IsActiveScan() {
+        return false;
+    }
+
+    public List<string> GetDeviceNames() {
+        return new List<string>();
+    }
+
+    public void ConnectDevice(string name) {
+        string host = BKResources.WiFiAddress;
+        int port = BKResources.WiFiPort;
+        Uri uri;
+        if (BKResources.BoardAddress != null && Uri.TryCreate("tcp://" + BKResources.BoardAddress, UriKind.Absolute, out uri) && uri.IsLoopback) {
+            host = uri.DnsSafeHost;
+            port = uri.Port > 0 ? uri.Port : port;
+        }
+        chunks.Clear();
+        new Thread(() => Receive(host, port)) { IsBackground = true }.Start();
+    }
+
+    public bool IsDeviceConnected() {
+        return connected;
+    }
+
+    public void Disconnect() {
+        connected = false;
+        if (client != null) {
+            client.Close();
+        }
+    }
+
+    private void Receive(string host, int port) {
+        byte[] buffer = new byte[4096];
+        TcpClient own = new TcpClient();
+        client = own;
+        try {
+            own.NoDelay = true;
+            own.Connect(host, port);
+            ns = own.GetStream();
+            connected = true;
+            int n;
+            while (connected && (n = ns.Read(buffer, 0, buffer.Length)) > 0) {
+                chunks.Enqueue(buffer.AsSpan(0, n).ToArray());
+                onData?.Invoke();
+            }
+        } catch (Exception e) {
+            Debug.Log("TCP: " + e.Message);
+        }
+        // A newer connection may have replaced this one already
+        if (client == own) {
+            connected = false;
+        }
+    }
+
+}
