@@ -110,7 +110,9 @@ public class SerialInterface : MonoBehaviour, IComInterface {
                 onData?.Invoke();
             }
         } catch (Exception e) {
-            Debug.Log("Serial: " + e.Message);
+            if (connected) {
+                Debug.Log("Serial: " + e.Message);
+            }
         }
         // A newer connection may have replaced this one already
         if (port == own) {

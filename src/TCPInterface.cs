@@ -107,7 +107,9 @@ public class TCPInterface : MonoBehaviour, IComInterface {
                 onData?.Invoke();
             }
         } catch (Exception e) {
-            Debug.Log("TCP: " + e.Message);
+            if (connected) {
+                Debug.Log("TCP: " + e.Message);
+            }
         }
         // A newer connection may have replaced this one already
         if (client == own) {
