@@ -31,8 +31,8 @@ public class ConfigManager : MonoBehaviour {
 
     // Awake, because other scripts read cex in their OnEnable
     public void Awake() {
-        comMethod = PlayerPrefs.GetInt("ComMethod", BKResources.ComMethodSerial);
-        comSpeed = PlayerPrefs.GetInt("ComSpeed", 2);
+        comMethod = int.Parse(PlayerPrefs.GetString("ComMethod", BKResources.ComMethodSerial.ToString()));
+        comSpeed = int.Parse(PlayerPrefs.GetString("ComSpeed", "2"));
         cex = PlayerPrefs.GetString("cex", string.Empty);
     }
 
@@ -46,8 +46,7 @@ public class ConfigManager : MonoBehaviour {
     // Called by UI
     public void SetComMethod(int method) {
         comMethod = method;
-        PlayerPrefs.SetInt("ComMethod", method);
-        PlayerPrefs.Save();
+        PlayerPrefs.SetString("ComMethod", method.ToString());
         bkManager.GetComponent<BKManager>().SetComMethod(method);
         Debug.Log("Link method = " + method);
     }
@@ -58,8 +57,7 @@ public class ConfigManager : MonoBehaviour {
 
     public void SetComSpeed(int speed) {
         comSpeed = speed;
-        PlayerPrefs.SetInt("ComSpeed", speed);
-        PlayerPrefs.Save();
+        PlayerPrefs.SetString("ComSpeed", speed.ToString());
         Debug.Log("WiFi stream speed = " + speed);
     }
 
@@ -70,7 +68,6 @@ public class ConfigManager : MonoBehaviour {
     public void SetCEX(string id) {
         cex = id;
         PlayerPrefs.SetString("cex", id);
-        PlayerPrefs.Save();
     }
 
     /// <summary>
