@@ -53,16 +53,17 @@ public class BKResources {
         return -1;
     }
 
-    // Update files
-    public const string manifestURL = "https://vendor.example/bkm/updates/K9/manifest.xml";
+    // Update files; env UPDATES_HOST replaces the scheme and host
+    static readonly string updatesHost = Environment.GetEnvironmentVariable("UPDATES_HOST") ?? "https://vendor.example";
+    public static readonly string manifestURL = updatesHost + "/bkm/updates/K9/manifest.xml";
 
-    public const string updateURL = "https://vendor.example/bkm/updates/K9/update-k9.xml";
-    public const string betaURL = "https://vendor.example/bkm/updates/K9/update-beta.xml";
-    public const string configURL = "https://vendor.example/bkm/updates/K9/config.bin";
-    public const string recoveryURL = "https://vendor.example/bkm/updates/K9/COBRAZ80_MIN.bin"; // legacy BETA core
-    public const string binURL = "https://vendor.example/bkm/updates/K9/bin/";
+    public static readonly string updateURL = updatesHost + "/bkm/updates/K9/update-k9.xml";
+    public static readonly string betaURL = updatesHost + "/bkm/updates/K9/update-beta.xml";
+    public static readonly string configURL = updatesHost + "/bkm/updates/K9/config.bin";
+    public static readonly string recoveryURL = updatesHost + "/bkm/updates/K9/COBRAZ80_MIN.bin"; // legacy BETA core
+    public static readonly string binURL = updatesHost + "/bkm/updates/K9/bin/";
 
-    public const string remixURL = "https://vendor.example/bkm/remix/"; // for future use
+    public static readonly string remixURL = updatesHost + "/bkm/remix/"; // for future use
 
     // Version
     public const string version = "BitKit2 Manager v10f";

@@ -1644,7 +1644,7 @@ public class BiosManager : MonoBehaviour
         string path = RecoveryPath();
         string part = path + ".part"; // never overwrite a good copy with a bad download
         bool ok = false;
-        using (UnityWebRequest uwr = new UnityWebRequest("https://dalmeto.com/bkm/updates/K9/COBRAZ80_MIN.bin", "GET"))
+        using (UnityWebRequest uwr = new UnityWebRequest(BKResources.recoveryURL, "GET"))
         {
             // A timeout of 20 s bounds the wait. The side file is removed if the request aborts.
             uwr.downloadHandler = new DownloadHandlerFile(part) { removeFileOnAbort = true };
@@ -2136,7 +2136,7 @@ public class BiosManager : MonoBehaviour
         // another load.
         if (!isXMLDownloaded) // Only load once per session
         {
-            string url = isBetaUpdate ? "https://dalmeto.com/bkm/updates/K9/update-beta.xml" : "https://dalmeto.com/bkm/updates/K9/update-k9.xml";
+            string url = isBetaUpdate ? BKResources.betaURL : BKResources.updateURL;
             try
             {
                 // XmlDocument.Load fetches the url synchronously, so the frame waits for the
@@ -2499,8 +2499,8 @@ public class BiosManager : MonoBehaviour
             int filesize = (int)FileBrowserHelpers.GetFilesize(path);
             using (FileStream file = File.OpenRead(path))
             {
-                // The file is read in 8 KB chunks, and the running CRC is carried from one chunk
-                // to the next.
+                // The file is read in 8 KB chunks, and the running CRC over the bytes read is
+                // carried from one chunk to the next.
                 byte[] data = new byte[8192];
                 int total = 0, read = -1;
 
@@ -2509,7 +2509,7 @@ public class BiosManager : MonoBehaviour
                     read = file.Read(data, 0, 8192);
                     total += read;
                     if (read != 0)
-                        crc = CalcCRC(data, crc);
+                        crc = CalcCRC(data, read, crc);
                 }
             }
 
@@ -2535,11 +2535,10 @@ public class BiosManager : MonoBehaviour
     /// Bitwise CRC-16 with polynomial 0x1021, MSB first, as Xmodem uses it. Bits above 16 are not
     /// masked, but they never affect the low 16 bits.
     /// </summary>
-    private int CalcCRC(byte[] buffer, int crc)
+    private int CalcCRC(byte[] buffer, int count, int crc)
     {
         int i;
         int ptr = 0;
-        int count = buffer.Length;
 
         while ( --count >= 0)
         {
@@ -2607,7 +2606,7 @@ public class BiosManager : MonoBehaviour
         try
         {
             XmlDocument beta = new XmlDocument();
-            beta.Load("https://dalmeto.com/bkm/updates/K9/update-beta.xml");
+            beta.Load(BKResources.betaURL);
             XmlNode script = beta.DocumentElement.SelectSingleNode("//script");
             return script is not null && script.Attributes["key"] is not null ? script.Attributes["key"].Value : null;
         }

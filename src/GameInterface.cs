@@ -179,7 +179,7 @@ public class GameInterface: MonoBehaviour {
 			if (!Directory.Exists(binDir))
 				Directory.CreateDirectory(binDir);
 
-			string url = "https://dalmeto.com/bkm/updates/K9/bin/";
+			string url = BKResources.binURL;
 			List<string> binFiles = new List<string>();
 			// Rebuild the filler CRC table from the manifest
 			RomDecode.fillerCrcs.Clear();
@@ -844,7 +844,7 @@ public class GameInterface: MonoBehaviour {
 		if (FileBrowser.Success) {
 			Debug.Log(FileBrowser.Result[0]);
 
-			using (UnityWebRequest uwr = new UnityWebRequest("https://dalmeto.com/bkm/remix/" + remixName, UnityWebRequest.kHttpVerbGET)) {
+			using (UnityWebRequest uwr = new UnityWebRequest(BKResources.remixURL + remixName, UnityWebRequest.kHttpVerbGET)) {
 				uwr.downloadHandler = new DownloadHandlerFile(FileBrowser.Result[0]);
 				yield return uwr.SendWebRequest();
 			}

@@ -92,7 +92,7 @@ public class HSSTable
 			// false and the arrays stay empty.
 			if (Application.internetReachability != NetworkReachability.NotReachable)
             {
-                manifest.Load("https://updates-host.example/bkm/updates/K9/manifest.xml");
+                manifest.Load(BKResources.manifestURL);
                 // Set only after Load returns, so a thrown load error leaves it false.
                 isManifestValid = true;
             }
