@@ -330,8 +330,10 @@ public static class Program
                 shown = tmp.text;
             else if (text != null && !string.IsNullOrEmpty(text.text))
                 shown = text.text;
+            // a label is named by its button
+            string name = o.name == "Label" && t.parent != null ? t.parent.name : o.name;
             if (shown != null)
-                Console.WriteLine("  " + o.name + ": " + shown.Replace("\n", "\n    "));
+                Console.WriteLine("  " + name + ": " + shown.Replace("\n", "\n    "));
         }
     }
 }

@@ -38,8 +38,7 @@ public static class Scene
 
     static GameObject Obj(string name, GameObject parent, bool active = true)
     {
-        GameObject obj = new GameObject(name);
-        obj.AddComponent<RectTransform>();
+        GameObject obj = new GameObject(name, typeof(RectTransform));
         obj.transform.SetParent(parent.transform, false);
         obj.SetActive(active);
         return obj;
@@ -144,17 +143,15 @@ public static class Scene
 
     static Sprite Art(string name)
     {
-        Sprite s = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
-        s.name = name;
-        return s;
+        return new Sprite { name = name };
     }
 
     /// <summary>A message dialog: its first text, then an OK button closing it through the handler.</summary>
-    static GameObject Message(string name, GameObject parent, UnityEngine.Object owner, string close = "CloseDialog")
+    static GameObject Message(string name, GameObject parent, UnityEngine.Object owner, string text = "")
     {
         GameObject panel = Panel(name, parent);
-        Text("Message", panel);
-        Button(name.Replace("Panel", "") + "OK", panel, "OK", owner, close, panel);
+        Text("Message", panel, text);
+        Button(name.Replace("Panel", "") + "OK", panel, "OK", owner, "CloseDialog", panel);
         return panel;
     }
 
@@ -168,7 +165,7 @@ public static class Scene
         GameObject managers = Root("Managers");
         GameObject canvas = Root("Canvas");
         GameObject prefabs = Root("Prefabs");
-        GameObject effects = Root("Effects");
+        GameObject effects = Effects();
 
         // Managers: always active, as the scene's manager objects
         BK = Obj("BKManager", managers).AddComponent<BKManager>();
@@ -186,10 +183,6 @@ public static class Scene
         config.AddComponent<ConfigManager>();
         GameObject debug = Obj("DebugManager", managers);
         debug.AddComponent<DebugManager>();
-        GameObject scores = Obj("ScoresInterface", managers);
-        scores.AddComponent<ScoresInterface>();
-        GameObject profile = Obj("ProfileInterface", managers);
-        profile.AddComponent<ProfileInterface>();
         Audio("AudioConnected", managers);
         Audio("AudioDisconnected", managers);
         Audio("AudioError", managers);
@@ -212,15 +205,13 @@ public static class Scene
         BK.tcpInterface = tcp;
         BK.biosManager = Bios.gameObject;
         BK.apiManager = api;
-        BK.scoresInterface = scores;
-        BK.profileInterface = profile;
         BK.uploader = uploader;
 
         BuildUpdates(view, menu, scoresView, uploader, dialogs, api, config, debug);
         BuildGames(games, homebrew, menu, dialogs, api, config);
         BuildHomebrew(homebrew, games, menu, dialogs, api, config);
         BuildPrefabs(prefabs);
-        BuildEffects(effects);
+        BK.electric = Electric;
         Help(help, menu);
 
         // Scene load: everything wakes with its fields set
@@ -286,14 +277,15 @@ public static class Scene
         GameObject settings = Panel("SettingsPanel", dialogs);
         TMP_Dropdown method = Obj("LinkMethod", settings).AddComponent<TMP_Dropdown>();
         method.AddOptions(new List<string> { "Bluetooth LE", "Serial", "WiFi" });
-        method.onValueChanged.AddPersistentListener(BK.configManager.GetComponent<ConfigManager>(), "SetComMethod");
+        ConfigManager config = BK.configManager.GetComponent<ConfigManager>();
+        method.onValueChanged.AddPersistentListener(config, "SetComMethod");
+        config.methodDropdown = method;
         for (int speed = 1; speed <= 3; speed++)
             Button("Speed" + (64 << speed), settings, (64 << speed) + " BYTES", BK, "SetComSpeed", speed);
         Button("SettingsClose", settings, "OK", BK, "CloseDialog", settings);
         GameObject settingsButton = Button("SettingsButton", menu, "SETTINGS", BK, "OpenDialog", settings);
 
-        GameObject firmMsg = Message("FirmMsgPanel", dialogs, BK);
-        firmMsg.GetComponentInChildren<TMP_Text>().text = "Firmware files could not be downloaded.\n\nCheck the Internet connection and restart app.";
+        GameObject firmMsg = Message("FirmMsgPanel", dialogs, BK, "Firmware files could not be downloaded.\n\nCheck the Internet connection and restart app.");
 
         BK.menu = menu;
         BK.help = help;
@@ -326,8 +318,9 @@ public static class Scene
         Text("FirmVersion", firm, "0");
         Obj("Icon", Text("FirmStatus", firm).gameObject).AddComponent<Image>();
         GameObject firmButton = Button("FirmButton", firm, "UPDATE", b, "DoUpdateScript", false);
-        GameObject wizard = Button("WizardButton", firm, "WIZARD", b, "ToggleWizardMode");
+        GameObject notesButton = Button("NotesButton", firm, "NOTES");
         GameObject options = Button("OptionsButton", firm, "CORES");
+        GameObject wizard = Button("WizardButton", view, "WIZARD", b, "ToggleWizardMode");
         firmButton.GetComponent<Button>().interactable = false;
         options.GetComponent<Button>().interactable = false;
 
@@ -339,17 +332,17 @@ public static class Scene
 
         GameObject infoText = Obj("InfoText", view);
         Text("Text", infoText);
-        GameObject notes = List("FirmInfoList", view);
         GameObject betaLabel = Obj("BetaLabel", view, false);
         Text("Text", betaLabel, "BETA");
 
         // Repairs: core groups and script slots of the update script, a local .bin, the recovery core
         GameObject repair = Obj("Repair", view);
         List<GameObject> repairs = new List<GameObject>();
-        foreach (int group in new int[] { 1, 2, 3, 224, 225 })
+        foreach (int group in new int[] { 1, 2, 3, 4, 224, 225, 226, 227, 228, 229 })
+        {
             repairs.Add(Button("Repair" + group, repair, "REPAIR " + group, b, "DoRepairScript", group));
-        foreach (int group in new int[] { 1, 225 })
             repairs.Add(Button("RepairLocal" + group, repair, "LOCAL " + group, b, "DoRepairLocal", group));
+        }
         repairs.Add(Button("RepairRecovery", repair, "RECOVERY", b, "DoRepairRecovery"));
 
         // Debug read and hardware trace (DebugManager)
@@ -380,10 +373,15 @@ public static class Scene
         Button("OptionsCancel", optsBox, "CANCEL", b, "CancelDialog", opts);
         Listen(options, b, "OpenDialog", opts);
 
+        // The firmware notes (rows built at Start, so in an active dialog)
+        GameObject notesPanel = Panel("NotesPanel", dialogs);
+        GameObject notes = List("FirmInfoList", notesPanel);
+        Button("NotesClose", notesPanel, "OK", b, "CloseDialog", notesPanel);
+        Listen(notesButton, b, "OpenDialog", notesPanel);
+
         GameObject info = Message("UpdateInfoPanel", dialogs, b);
         GameObject error = Message("ErrorPanel", dialogs, b);
-        GameObject connMsg = Message("ConnMsgPanel", dialogs, b);
-        connMsg.GetComponentInChildren<TMP_Text>().text = "Connection lost.\n\nReconnect and try again.";
+        GameObject connMsg = Message("ConnMsgPanel", dialogs, b, "Connection lost.\n\nReconnect and try again.");
         GameObject biosPanel = Message("BiosPanel", dialogs, BK);
         GameObject hss = Panel("HssPanel", dialogs);
         Text("HssTitle", hss, "Reading high scores...");
@@ -393,6 +391,19 @@ public static class Scene
         Button("TestScores", scoresView, "TEST SCORES", BK, "testScores");
         Switch("ScoresBack", scoresView, "BACK", scoresView, menu);
         Switch("UploaderBack", uploader, "BACK", uploader, menu);
+
+        // The uploader view: the board's id and the scores read (shown again on each visit)
+        ProfileInterface profile = Obj("Profile", uploader).AddComponent<ProfileInterface>();
+        profile.configManager = config;
+        profile.idText = Text("IdText", profile.gameObject).gameObject;
+        ScoresInterface scores = uploader.AddComponent<ScoresInterface>();
+        scores.apiManager = api;
+        scores.scoresList = Obj("ScoresList", uploader);
+        scores.scorePrefab = Obj("ScorePrefab", uploader, false);
+        Text("Title", scores.scorePrefab);
+        Text("Score", scores.scorePrefab);
+        BK.scoresInterface = uploader;
+        BK.profileInterface = profile.gameObject;
 
         b.bkManager = BK.gameObject;
         b.bleInterface = BK.bleInterface;
@@ -424,7 +435,7 @@ public static class Scene
         b.redInfo = Art("RedInfo");
         b.wizardOn = Art("WizardOn");
         b.wizardOff = Art("WizardOff");
-        List<GameObject> elements = new List<GameObject> { wizard, refresh, back };
+        List<GameObject> elements = new List<GameObject> { notesButton, wizard, refresh, back };
         elements.AddRange(repairs);
         b.elements = elements.ToArray();
         BK.downloadPanel = update;
@@ -467,8 +478,7 @@ public static class Scene
         Bar("ProgressBar_Games", progress);
         Text("ProgressMessage", progress);
         GameObject info = Message("GamesInfoPanel", dialogs, g);
-        GameObject space = Message("SpaceErrorPanel", dialogs, g);
-        space.GetComponentInChildren<TMP_Text>().text = "Not enough free space on the board.";
+        GameObject space = Message("SpaceErrorPanel", dialogs, g, "Not enough free space on the board.");
 
         GameObject roms = Panel("RomsPanel", dialogs);
         GameObject romsBox = Obj("Panel", roms);
@@ -577,7 +587,7 @@ public static class Scene
         h.namePanel = name;
         h.nameInput = input;
         h.nameError = nameError;
-        h.defaultPicture = new Texture2D(2, 2);
+        h.defaultPicture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
     }
 
     /// <summary>
@@ -640,17 +650,17 @@ public static class Scene
     }
 
     /// <summary>
-    /// The menu's electric effect and the demo objects the effect scripts move, with a camera
+    /// The root "Effects" (inactive until the scene activates it): the menu's electric effect and the demo objects the effect scripts move, with a camera
     /// orbiting their centre.
     /// </summary>
-    static void BuildEffects(GameObject effects)
+    public static GameObject Effects()
     {
+        GameObject effects = Root("Effects");
         GameObject center = Obj("EffectCenter", effects);
         Electric = Obj("Electric", effects);
         Electric.AddComponent<ParticleSystem>();
         Electric.AddComponent<CFX_AutoStopLoopedEffect>();
         Electric.AddComponent<CFX_Demo_Translate>();
-        BK.electric = Electric;
 
         GameObject spark = Obj("Spark", effects);
         spark.AddComponent<CFX_Demo_Translate>();
@@ -660,9 +670,9 @@ public static class Scene
         ember.AddComponent<CFX_Demo_RandomDirectionTranslate>();
 
         Camera = Obj("MainCamera", effects);
-        Camera.AddComponent<Camera>();
         Camera.transform.position = new Vector3(0f, 2f, -10f);
         Camera.AddComponent<CFX_Demo_RotateCamera>().rotationCenter = center.transform;
+        return effects;
     }
 
     // ------------------------------------------------------------------ lookups
