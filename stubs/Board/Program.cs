@@ -4,6 +4,7 @@
  * (each listener optional). Runs until killed; prints one line per command it serves.
  */
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace BoardStandIn {
@@ -25,12 +26,16 @@ namespace BoardStandIn {
             }
             Board board = new Board(options);
             board.Start();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => board.Stop();
-            Console.CancelKeyPress += (s, e) => board.Stop();
+            // Killed or interrupted: the board stops, and the serial symlink goes with it
+            ManualResetEvent end = new ManualResetEvent(false);
+            Action<PosixSignalContext> stop = c => { c.Cancel = true; end.Set(); };
+            PosixSignalRegistration term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, stop);
+            PosixSignalRegistration interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, stop);
             Console.WriteLine("board: bios " + options.Bios + (board.TcpEndPoint != null ? ", tcp " + board.TcpEndPoint : "")
                 + (board.BleEndPoint != null ? ", ble " + board.BleEndPoint + " as " + options.Name : "")
                 + (board.SerialDevice != null ? ", serial " + options.Serial + " -> " + board.SerialDevice : ""));
-            Thread.Sleep(Timeout.Infinite);
+            end.WaitOne();
+            board.Stop();
             return 0;
         }
 

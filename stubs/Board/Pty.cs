@@ -29,7 +29,7 @@ namespace BoardStandIn {
         [DllImport("libc", SetLastError = true)] private static extern int tcsetattr(int fd, int when, byte[] termios);
         [DllImport("libc", SetLastError = true)] private static extern IntPtr read(int fd, byte[] buf, IntPtr count);
         [DllImport("libc", SetLastError = true)] private static extern IntPtr write(int fd, byte[] buf, IntPtr count);
-        [DllImport("libc", SetLastError = true)] private static extern int poll(PollFd[] fds, uint n, int timeout);
+        [DllImport("libc", SetLastError = true)] private static extern int poll(ref PollFd fds, uint n, int timeout);
 
         private const int O_RDWR = 2, O_NOCTTY = 0x100;
 
@@ -60,9 +60,9 @@ namespace BoardStandIn {
 
         // Blocks until data comes; 0 once closed
         public int Read(byte[] buffer) {
-            PollFd[] fds = { new PollFd { fd = master, events = 1 } };
+            PollFd fds = new PollFd { fd = master, events = 1 };
             while (!closed) {
-                if (poll(fds, 1, 200) > 0 && (fds[0].revents & 1) != 0) {
+                if (poll(ref fds, 1, 200) > 0 && (fds.revents & 1) != 0) {
                     long n = (long) read(master, buffer, (IntPtr) buffer.Length);
                     if (n > 0) {
                         return (int) n;
