@@ -320,12 +320,18 @@ public static class Program
             Toggle toggle = o.GetComponent<Toggle>();
             TMP_Text tmp = o.GetComponent<TMP_Text>();
             UnityEngine.UI.Text text = o.GetComponent<UnityEngine.UI.Text>();
+            Leguar.SegmentDisplay.SegmentDisplay segment = o.GetComponent<Leguar.SegmentDisplay.SegmentDisplay>();
+            CanvasGroup group = o.GetComponent<CanvasGroup>();
+            if ((group != null && group.alpha == 0f) || (tmp != null && tmp.alpha == 0f))
+                continue; // faded out
             if (input != null)
                 shown = "[" + input.text + "]";
             else if (dropdown != null)
                 shown = "<" + (dropdown.value < dropdown.options.Count ? dropdown.options[dropdown.value].text : dropdown.value.ToString()) + ">";
             else if (toggle != null)
                 shown = toggle.isOn ? "[x]" : "[ ]";
+            else if (segment != null)
+                shown = "[" + segment.ShownText + "]";
             else if (tmp != null && !string.IsNullOrEmpty(tmp.text))
                 shown = tmp.text;
             else if (text != null && !string.IsNullOrEmpty(text.text))

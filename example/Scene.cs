@@ -170,7 +170,6 @@ public static class Scene
         // Managers: always active, as the scene's manager objects
         BK = Obj("BKManager", managers).AddComponent<BKManager>();
         Bios = Obj("BiosManager", managers).AddComponent<BiosManager>();
-        Games = Obj("GameInterface", managers).AddComponent<GameInterface>();
         GameObject ble = Obj("BLEInterface", managers);
         ble.AddComponent<BLEInterface>();
         GameObject serial = Obj("SerialInterface", managers);
@@ -188,12 +187,17 @@ public static class Scene
         Audio("AudioError", managers);
 
         // Pages (one shown at a time) and dialogs (always active, hidden by animator)
+        // Version cards: shown with every page, as the scripts fill them from the menu and the updates view
+        GameObject cards = Obj("VersionCards", canvas);
         GameObject menu = Page("Menu", canvas, true);
         GameObject help = Page("Help", canvas, false);
         GameObject view = Page("UpdatesView", canvas, false);
         GameObject scoresView = Page("ScoresView", canvas, false);
         GameObject uploader = Page("UploaderView", canvas, false);
-        GameObject games = Page("GamesPage", canvas, false);
+        // The games page lies under the menu from the start (its script starts with the scene and
+        // fills its lists while the menu is shown); the other pages are switched on and off.
+        GameObject games = Page("GamesPage", canvas, true);
+        Games = games.AddComponent<GameInterface>();
         GameObject homebrew = Page("HomebrewPage", canvas, false);
         GameObject dialogs = Obj("Dialogs", canvas);
 
@@ -207,7 +211,7 @@ public static class Scene
         BK.apiManager = api;
         BK.uploader = uploader;
 
-        BuildUpdates(view, menu, scoresView, uploader, dialogs, api, config, debug);
+        BuildUpdates(view, cards, menu, scoresView, uploader, dialogs, api, config, debug);
         BuildGames(games, homebrew, menu, dialogs, api, config);
         BuildHomebrew(homebrew, games, menu, dialogs, api, config);
         BuildPrefabs(prefabs);
@@ -306,14 +310,14 @@ public static class Scene
         BK.elements = new GameObject[] { connect, helpButton, settingsButton };
     }
 
-    static void BuildUpdates(GameObject view, GameObject menu, GameObject scoresView, GameObject uploader,
+    static void BuildUpdates(GameObject view, GameObject cards, GameObject menu, GameObject scoresView, GameObject uploader,
         GameObject dialogs, GameObject api, GameObject config, GameObject debug)
     {
         BiosManager b = Bios;
         Obj("InstallFilter", view).AddComponent<TMP_Dropdown>();
 
         // Version cards: texts [0] title, [1] version, [2] status (icon under it), [3] button label
-        GameObject firm = Obj("FirmInfo", view);
+        GameObject firm = Obj("FirmInfo", cards);
         Text("FirmTitle", firm, "FIRMWARE");
         Text("FirmVersion", firm, "0");
         Obj("Icon", Text("FirmStatus", firm).gameObject).AddComponent<Image>();
@@ -324,13 +328,13 @@ public static class Scene
         firmButton.GetComponent<Button>().interactable = false;
         options.GetComponent<Button>().interactable = false;
 
-        GameObject bios = Obj("BiosInfo", view);
+        GameObject bios = Obj("BiosInfo", cards);
         Text("BiosTitle", bios, "BIOS");
         Text("BiosVersion", bios, "0");
         Obj("Icon", Text("BiosStatus", bios).gameObject).AddComponent<Image>();
         GameObject biosButton = Button("BiosButton", bios, "UPDATE", b, "DoUpdateScript", true);
 
-        GameObject infoText = Obj("InfoText", view);
+        GameObject infoText = Obj("InfoText", cards);
         Text("Text", infoText);
         GameObject betaLabel = Obj("BetaLabel", view, false);
         Text("Text", betaLabel, "BETA");
@@ -470,7 +474,7 @@ public static class Scene
         GameObject remixButton = Button("GamesRemix", actions, "REMIX");
         GameObject catalogButton = Button("GamesCatalog", actions, "CATALOG");
         Button("GamesHomebrew", actions, "HOMEBREW");
-        Switch("GamesBack", actions, "BACK", games, menu);
+        Button("GamesBack", actions, "BACK", menu, "SetActive", true);
 
         // Dialogs of the games page (progress, info and space error are shared with homebrew)
         GameObject progress = Panel("GamesProgressPanel", dialogs);
