@@ -46,9 +46,9 @@ public static class Program
             if (lines.TryDequeue(out line))
             {
                 quit = Handle(line.Trim());
-                continue;
+                // a frame between lines, as between a person's actions
             }
-            if (inputEnded && lines.IsEmpty)
+            else if (inputEnded && lines.IsEmpty)
                 break;
             Frame(clock);
         }

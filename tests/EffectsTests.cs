@@ -30,19 +30,25 @@ public class EffectsTests
             Assert.False(particles.isPlaying);
             Assert.False(Scene.Electric.GetComponent<CFX_Demo_Translate>().enabled);
             // 30 units a second along their directions, so well over 3 units in 0.5 s
-            Assert.True(Vector3.Distance(sparkAt, spark.transform.position) > 3f);
-            Assert.True(Vector3.Distance(emberAt, ember.transform.position) > 3f);
+            Assert.True(Distance(sparkAt, spark.transform.position) > 3f);
+            Assert.True(Distance(emberAt, ember.transform.position) > 3f);
             // the demo direction turns about Y only; the camera orbits its centre at its height
             Assert.True(Flat(bolt.transform.eulerAngles.x) && Flat(bolt.transform.eulerAngles.z));
             Vector3 center = Scene.Camera.GetComponent<CFX_Demo_RotateCamera>().rotationCenter.position;
             Assert.NotEqual(camera, Scene.Camera.transform.position);
             Assert.Equal(camera.y, Scene.Camera.transform.position.y, 3);
-            Assert.Equal(Vector3.Distance(camera, center), Vector3.Distance(Scene.Camera.transform.position, center), 3);
+            Assert.Equal(Distance(camera, center), Distance(Scene.Camera.transform.position, center), 3);
         }
         finally
         {
             EngineHost.Clear();
         }
+    }
+
+    static float Distance(Vector3 a, Vector3 b)
+    {
+        Vector3 d = a - b;
+        return (float)System.Math.Sqrt(d.x * d.x + d.y * d.y + d.z * d.z);
     }
 
     static bool Flat(float angle)
