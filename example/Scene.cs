@@ -242,7 +242,8 @@ public static class Scene
         UnityEngine.UI.Text status = Obj("StatusText", menu).AddComponent<UnityEngine.UI.Text>();
         status.text = string.Empty;
 
-        GameObject connect = Button("MainConnectButton", menu, BKResources.ComConnect, BK, "Connect");
+        // The connect button stays shown over every page: a link lost on another page resets it
+        GameObject connect = Button("MainConnectButton", menu.transform.parent.gameObject, BKResources.ComConnect, BK, "Connect");
         GameObject helpButton = Switch("HelpButton", menu, "HELP", menu, help);
 
         // Buttons enabled while a board is linked
