@@ -75,6 +75,8 @@ public class UpdateJobTests
             Assert.Equal(0, Count(s.Show("OptionsPanel"), "[x]"));
             s.Do("click OptionsCancel", "click OptionsButton");
             Assert.Equal(4, Count(s.Show("OptionsPanel"), "[x]"));
+            s.Do("click OptionsPanel/Panel/UncheckAll", "click OptionsPanel/Panel/CheckAll");
+            Assert.Equal(4, Count(s.Show("OptionsPanel"), "[x]"));
             s.Do("click OptionsPanel/Panel/UncheckAll", "toggle \"Maze (3 games)\" on", "click OptionsClose");
 
             s.Do("click FirmButton");
@@ -92,10 +94,10 @@ public class UpdateJobTests
             Assert.True(UntilCount(s, "Update finished.", 2, 30f));
             Assert.Equal(7, Count(s.Output, "Skipping file - CRC Match"));
 
-            // wizard off: every file sent again
+            // wizard off: every file sent again, with no CRC asked first
             s.Do("click UpdateInfoOK", "click WizardButton", "click FirmButton");
-            Assert.True(UntilCount(s, "Update finished.", 3, 60f));
-            Assert.Equal(7, Count(s.Output, "Skipping file - CRC Match"));
+            Assert.True(UntilCount(s, "CMD: update-data", 2));
+            Assert.Equal(2, Count(s.Output, "CMD: get-pref sys_data"));
         }
     }
 
@@ -220,7 +222,7 @@ public class UpdateJobTests
             using (Stage s = new Stage())
             {
                 Assert.True(s.Until("Firmware download failed for 1 files."));
-                Assert.Equal(2, Count(s.Output, "404"));
+                Assert.Equal(2, Count(s.Output, "Error: HTTP/1.1 404"));
                 Assert.DoesNotContain("Firmware files downloaded.", s.Output);
                 Assert.False(Scene.Bios.firmButton.interactable);
                 Assert.False(Scene.Bios.biosButton.interactable);

@@ -6,6 +6,7 @@
  * new Board(options), Start(), Stop().
  */
 using System;
+using System.IO;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -111,7 +112,11 @@ namespace BoardStandIn {
                 links.Add(link);
             }
             new Thread(() => {
-                new Session(this, link).Run();
+                try {
+                    new Session(this, link).Run();
+                } catch (Exception e) when (e is IOException || e is ObjectDisposedException) {
+                    // the link was closed under a write: the session ends
+                }
                 lock (links) {
                     links.Remove(link);
                 }
