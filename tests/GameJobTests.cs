@@ -37,9 +37,10 @@ public class GameJobTests
         }
     }
 
-    static byte[] Served(params string[] path)
+    // A file of the served update tree, by its name
+    static byte[] Served(string name)
     {
-        return File.ReadAllBytes(Path.Combine(new[] { Stage.Root, "www", "bkm" }.Concat(path).ToArray()));
+        return File.ReadAllBytes(Directory.GetFiles(Path.Combine(Stage.Root, "www"), name, SearchOption.AllDirectories).Single());
     }
 
     static Store.Entry Saved(Stage s, int id)
@@ -175,7 +176,7 @@ public class GameJobTests
 
             // roms (one by its other name), the filler bin and 64K of zero pad: two blocks
             byte[] delta = ZipEntry("delta.zip", "dw-1.bin").Concat(ZipEntry("delta.zip", "delta.2"))
-                .Concat(Served("updates", "K9", "bin", "dtfill.bin")).Concat(new byte[65536]).ToArray();
+                .Concat(Served("dtfill.bin")).Concat(new byte[65536]).ToArray();
             Store.Entry e = Saved(s, 4);
             Assert.Equal(2, e.Size);
             Assert.Equal(delta, e.Data.Take(delta.Length).ToArray());
@@ -187,10 +188,28 @@ public class GameJobTests
 
             // packed, padded to whole sectors
             byte[] ion = ZipEntry("ion.zip", "ion.1").Concat(ZipEntry("ion.zip", "ion.2"))
-                .Concat(Served("updates", "K9", "bin", "dtfill.bin")).ToArray();
+                .Concat(Served("dtfill.bin")).ToArray();
             e = Saved(s, 11);
             Assert.Equal(1, e.Size);
             Assert.Equal(PackLZ.PadToSectors(PackLZ2.Compress(1, ion, 4096)), e.Data.Take(65536));
+        }
+    }
+
+    [Fact]
+    public void AGameWhoseBundleCannotBePreparedIsNamedAndNotSaved()
+    {
+        using (Stage s = new Stage())
+        {
+            s.Connect(2);
+            string filler = Path.Combine(s.Data, "dtfill.bin");
+            Assert.True(EngineHost.RunUntil(() => File.Exists(filler), 10f));
+            File.Delete(filler);
+            AddZips(s, "delta.zip", "hydra.zip");
+            s.Do("click AddGamesButton");
+            Sync(s, 4);
+            Assert.Contains("Not installed (files could not be prepared): Delta Wing", s.Show("GamesInfoPanel"));
+            Assert.Null(Saved(s, 4));
+            Assert.NotNull(Saved(s, 10));
         }
     }
 
@@ -279,7 +298,7 @@ public class GameJobTests
             // the page is usable once the filler bins are in
             Assert.True(EngineHost.RunUntil(() => Scene.Games.elements[1].GetComponent<CanvasGroup>().interactable, 10f));
             s.Do("click GamesRemix", "click astro_remix.zip", "pick " + file);
-            byte[] served = Served("remix", "astro_remix.zip");
+            byte[] served = Served("astro_remix.zip");
             Assert.True(EngineHost.RunUntil(() => File.Exists(file) && new FileInfo(file).Length == served.Length, 10f));
             Assert.Equal(served, File.ReadAllBytes(file));
         }
