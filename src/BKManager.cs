@@ -531,9 +531,10 @@ public class BKManager : MonoBehaviour {
             GameObject.Find("AudioDisconnected").GetComponentInChildren<AudioSource>().Play();
         }
 
-        // Both flags are cleared last, so the next Connect starts fresh and Update's lost-link
-        // check stops.
+        // The flags are cleared last, so the next Connect starts fresh (the games page waits for a
+        // new handshake before it asks the board) and Update's lost-link check stops.
         biosManager.GetComponent<BiosManager>().isACKRequest = false;
+        biosManager.GetComponent<BiosManager>().isBiosReady = false;
         ack = false;
 
     }

@@ -84,6 +84,29 @@ public class GameJobTests
     }
 
     [Fact]
+    public void AfterADisconnectTheListWaitsForTheNextHandshake()
+    {
+        using (Stage s = new Stage())
+        {
+            s.Connect(2);
+            AddZips(s, "delta.zip");
+            s.Do("click GamesBack", "click MainConnectButton");
+            Assert.True(s.Until("Connection Failed"));
+            s.Do("wait 0.3");
+            string shown = s.Show("InstalledView");
+            Assert.Contains("Connect to see installed games.", shown);
+            Assert.DoesNotContain("Astro", shown);
+
+            s.Do("click MainConnectButton", "wait 0.5", "click WifiOK");
+            Assert.True(EngineHost.RunUntil(() => s.Output.Split("Install filter from the FAT").Length == 3, 15f));
+            Assert.True(EngineHost.RunUntil(() => Scene.Games.freeText.GetComponent<TMP_Text>().text == "82% FREE", 5f));
+            shown = s.Show("InstalledView");
+            Assert.Contains("(3)", shown);
+            Assert.Contains("SegmentAdd: [00]", shown);
+        }
+    }
+
+    [Fact]
     public void AddingAGameFromItsOwnZipListsItAsAdded()
     {
         using (Stage s = new Stage())
