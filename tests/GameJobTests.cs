@@ -1,6 +1,5 @@
 // Jobs of the games page (shared/JOBS.md 18-22), through the example's scene, the update tree's
 // sample zips and the board stand-in.
-using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
