@@ -16,7 +16,7 @@ public class EffectsTests
             GameObject ember = root.transform.Find("Ember").gameObject;
             GameObject bolt = root.transform.Find("Bolt").gameObject;
             Vector3 camera = Scene.Camera.transform.position;
-            Scene.Electric.GetComponent<CFX_AutoStopLoopedEffect>().effectDuration = 0.5f;
+            Scene.Electric.GetComponent<CFX_AutoStopLoopedEffect>().effectDuration = 1f;
             root.SetActive(true);
 
             EngineHost.Run(0.3f);
@@ -26,10 +26,10 @@ public class EffectsTests
             Vector3 sparkAt = spark.transform.position;
             Vector3 emberAt = ember.transform.position;
 
-            EngineHost.Run(0.5f);
+            EngineHost.Run(1f);
             Assert.False(particles.isPlaying);
             Assert.False(Scene.Electric.GetComponent<CFX_Demo_Translate>().enabled);
-            // 30 units a second along their directions, so well over 3 units in 0.5 s
+            // 30 units a second along their directions, so well over 3 units in 1 s
             Assert.True(Distance(sparkAt, spark.transform.position) > 3f);
             Assert.True(Distance(emberAt, ember.transform.position) > 3f);
             // the demo direction turns about Y only; the camera orbits its centre at its height
