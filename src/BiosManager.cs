@@ -366,9 +366,9 @@ public class BiosManager : MonoBehaviour
             else if (ackTime > 10.0f)
             {
                 Debug.Log("ACK TIMEOUT");
-                isACKRequest = false;
                 ackTimeout = false;
                 helper.Disconnect();
+                // OnConnectionFailed shows the retry text while isACKRequest is set, then clears it
                 bkManager.GetComponent<BKManager>().OnConnectionFailed();
             }
             return;
