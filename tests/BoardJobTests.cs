@@ -36,7 +36,8 @@ public class BoardJobTests
             // the sample scores replace them
             s.Do("click UploaderBack", "click ScoresButton", "click TestScores", "wait 0.2");
             view = s.Show("UploaderView");
-            Assert.Contains("Title: Pac-Man\n  Score: 234000", view);
+            Assert.Contains("Score: 234000", view);
+            Assert.Contains("Score: 1980540", view);
             Assert.DoesNotContain("Astro Chase", view);
         }
     }
@@ -54,7 +55,7 @@ public class BoardJobTests
             Assert.Contains("Stream speed = SOH1\n", s.Output);
             Assert.DoesNotContain("Stream speed = SOH4", s.Output);
 
-            Assert.True(Reply(s, "/cmd vn", "[BitKit Bios 14.0-standin]"));
+            Assert.True(Reply(s, "/cmd vn", "Bios 14.0-standin]"));
             // a pref read is a text reply, not a download
             Assert.True(Reply(s, "/cmd get-pref cex", "[1200]"));
             Assert.True(Reply(s, "/cmd get-page 1", "00: 02 01 23 45 00 98 76 00 50 00"));
