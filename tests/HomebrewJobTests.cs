@@ -6,6 +6,7 @@ using BoardStandIn;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.UI;
 using Xunit;
 
 public class HomebrewJobTests
@@ -51,11 +52,16 @@ public class HomebrewJobTests
             .AsSpan((n % 8) * 8192, 8192).ToArray();
     }
 
-    static byte[] Encoded(string picture, bool horizontal)
+    // The sample picture as a block shows it: black above, a red bar on the left, the white box
+    // in the middle (its colours seen through the block's palette).
+    static void ShowsSamplePicture(byte[] block, bool horizontal)
     {
-        Texture2D t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-        t.LoadImage(File.ReadAllBytes(Path.Combine(Stage.Samples, picture)));
-        return GrxCodec.Convert(t.GetPixels32(), t.width, t.height, horizontal, new GrxCodec.Options { fit = true }).block;
+        byte[] palette;
+        byte[] seen = GrxCodec.Decode(block, horizontal, out palette);
+        Func<int, int, Color32> at = (x, y) => GrxCodec.ToColor(palette[seen[y * 144 + x]]);
+        Assert.Equal(new Color32(0, 0, 0, 255), at(72, 4));
+        Assert.Equal(new Color32(255, 0, 0, 255), at(10, 56));
+        Assert.Equal(new Color32(255, 255, 255, 255), at(72, 56));
     }
 
     [Fact]
@@ -80,7 +86,7 @@ public class HomebrewJobTests
             }
             Assert.Equal("12-SPACE HACK", board.GetPref("kb1"));
             Assert.Equal("12-SPACE HACK", board.GetPref("kb2"));
-            Assert.Equal(Encoded("picture.png", true), Block(s, 0));
+            ShowsSamplePicture(Block(s, 0), true);
             // no picture chosen: the base game's (id 12) from the published grx02
             Assert.Equal(GrxPicture("grx02.bin", 12), Block(s, 1));
 
@@ -92,6 +98,11 @@ public class HomebrewJobTests
             Assert.Contains("Slot: 187", page);
             Assert.Equal(2, page.Split("SPACE HACK").Length - 1);
             Assert.Contains("(2)", s.Show("HomebrewCount"));
+            // the store kept the picture's source: turning re-encodes it for the other orientation
+            s.Do("click HomebrewList/OrientButton#1");
+            Assert.Equal("Homebrew list has been synced!", Sync(s));
+            Assert.Equal("12-SPACE HACK@", board.GetPref("kb1"));
+            ShowsSamplePicture(Block(s, 0), false);
         }
     }
 
@@ -187,6 +198,8 @@ public class HomebrewJobTests
             Assert.Equal("0", board.GetPref("kb1"));
             Assert.Equal("12-RENAMED", board.GetPref("kb2"));
             Assert.Equal("12-LAST ONE@", board.GetPref("kb3"));
+            // a turned entry does not take the base game's picture, drawn the other way
+            Assert.NotEqual(GrxPicture("grx02.bin", 12), Block(s, 2));
             Assert.NotNull(board.Find(188));
             Assert.Null(board.Find(189));
             Assert.Contains("(2)", s.Show("HomebrewCount"));
@@ -213,14 +226,14 @@ public class HomebrewJobTests
             s.Board.State.Sectors[47][Homebrew.ScreenOffset(5)] = 0x5a;
             Assert.Equal("Homebrew list has been synced!", Sync(s));
             Assert.Equal(GrxPicture("grx02.bin", 12), Block(s, 0));
-            Assert.Equal(Encoded("picture.jpg", true), Block(s, 1));
+            ShowsSamplePicture(Block(s, 1), true);
             // the rest of the sector is written back as it was read
             Assert.Equal(0x5a, s.Board.State.Sectors[47][Homebrew.ScreenOffset(5)]);
         }
     }
 
     [Fact]
-    public void SyncRefusedForSpaceUnlessErasedSlotsReleaseEnough()
+    public void SyncRefusedWithoutItsPackOrForSpaceUnlessErasedSlotsReleaseEnough()
     {
         using (Stage s = new Stage())
         {
@@ -229,6 +242,13 @@ public class HomebrewJobTests
             board.Find(186).Size = 2;
             board.Files.Add(new Store.Entry { Id = 100, Size = board.Blocks - board.Used(), Data = new byte[0] });
             Open(s);
+            // a pack gone from the data folder: nothing is sent to the board
+            Add(s, "space_hack.zip");
+            foreach (string pack in Directory.GetFiles(Homebrew.Dir, "pack*.bin"))
+                File.Delete(pack);
+            Assert.Equal("Homebrew sync failed. Check the connection and try again.", Sync(s));
+            Assert.DoesNotContain("CMD: free", s.Output.Substring(s.Output.LastIndexOf("click HomebrewSync")));
+            s.Do("toggle HomebrewList/Keep#2 off");
             Add(s, "space_hack.zip");
             s.Do("click HomebrewSync");
             GameObject space = Scene.Games.spaceErrorPanel;
