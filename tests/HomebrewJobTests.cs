@@ -6,7 +6,6 @@ using BoardStandIn;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UI;
 using Xunit;
 
 public class HomebrewJobTests
@@ -215,7 +214,7 @@ public class HomebrewJobTests
             s.Until("Firmware files downloaded.", 10f);
             Scene.Bios.SetBetaUpdate(true);
             EngineHost.RunUntil(() => s.Output.Split("Firmware files downloaded.").Length > 2, 10f);
-            Assert.True(File.Exists(Path.Combine(s.Data, "beta", "grx01.bin")));
+            Assert.Equal("GD", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(s.Data, "beta", "grx01.bin")), 0, 2));
             Open(s);
             Add(s, "space_hack.zip");
             Add(s, "space_hack.zip");
@@ -225,6 +224,7 @@ public class HomebrewJobTests
             s.Do("click PictureOK");
             s.Board.State.Sectors[47][Homebrew.ScreenOffset(5)] = 0x5a;
             Assert.Equal("Homebrew list has been synced!", Sync(s));
+            // section 12 of the packed grx01 unpacks to the same picture the published grx02 holds plain
             Assert.Equal(GrxPicture("grx02.bin", 12), Block(s, 0));
             ShowsSamplePicture(Block(s, 1), true);
             // the rest of the sector is written back as it was read
