@@ -5,32 +5,20 @@
  * the data callback runs right after each one, on the stack's thread.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Text;
 using System.Threading;
 using UnityEngine;
 using BleStack;
 
-public class BLEInterface : MonoBehaviour, IComInterface {
+public class BLEInterface : ComLink {
 
     private const int ScanTime = 3;
 
     private readonly BleCentral ble = new BleCentral();
-    private volatile bool scanning, connected;
-    private Action onData;
-    private readonly ConcurrentQueue<byte[]> chunks = new ConcurrentQueue<byte[]>();
+    private volatile bool scanning;
     private readonly List<string> devices = new List<string>();
 
-    public IComInterface GetInstance() {
-        return this;
-    }
-
-    public void SendByte(byte b) {
-        SendData(new byte[] { b });
-    }
-
-    public void SendData(byte[] data) {
+    public override void SendData(byte[] data) {
         try {
             ble.Write(data);
         } catch (Exception e) {
@@ -39,29 +27,7 @@ public class BLEInterface : MonoBehaviour, IComInterface {
         }
     }
 
-    public void SendString(string s) {
-        SendData(Encoding.ASCII.GetBytes(s));
-    }
-
-    public byte[] Read() {
-        byte[] chunk;
-        return chunks.TryDequeue(out chunk) ? chunk : null;
-    }
-
-    public string ReadString() {
-        byte[] chunk = Read();
-        return chunk == null ? string.Empty : Encoding.Latin1.GetString(chunk);
-    }
-
-    public bool Available() {
-        return !chunks.IsEmpty;
-    }
-
-    public void SetOnDataCallback(Action callback) {
-        onData = callback;
-    }
-
-    public void ScanDevices() {
+    public override void ScanDevices() {
         lock (devices) {
             devices.Clear();
         }
@@ -80,35 +46,26 @@ public class BLEInterface : MonoBehaviour, IComInterface {
         }) { IsBackground = true }.Start();
     }
 
-    public bool IsActiveScan() {
+    public override bool IsActiveScan() {
         return scanning;
     }
 
-    public List<string> GetDeviceNames() {
+    public override List<string> GetDeviceNames() {
         lock (devices) {
             return new List<string>(devices);
         }
     }
 
-    public void ConnectDevice(string name) {
+    public override void ConnectDevice(string name) {
         chunks.Clear();
         new Thread(() => {
-            connected = ble.Connect(name, OnNotify, () => connected = false);
+            connected = ble.Connect(name, Received, () => connected = false);
         }) { IsBackground = true }.Start();
     }
 
-    public bool IsDeviceConnected() {
-        return connected;
-    }
-
-    public void Disconnect() {
+    public override void Disconnect() {
         connected = false;
         ble.Disconnect();
-    }
-
-    private void OnNotify(byte[] data) {
-        chunks.Enqueue(data);
-        onData?.Invoke();
     }
 
 }

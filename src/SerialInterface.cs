@@ -5,32 +5,19 @@
  * after. A failed open leaves the link down, so BKManager's connect timeout reports it.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Ports;
-using System.Text;
 using System.Threading;
 using UnityEngine;
 
-public class SerialInterface : MonoBehaviour, IComInterface {
+public class SerialInterface : ComLink {
 
     private const int BaudRate = 115200;
 
     private SerialPort port;
-    private volatile bool connected;
-    private Action onData;
-    private readonly ConcurrentQueue<byte[]> chunks = new ConcurrentQueue<byte[]>();
     private List<string> devices = new List<string>();
 
-    public IComInterface GetInstance() {
-        return this;
-    }
-
-    public void SendByte(byte b) {
-        SendData(new byte[] { b });
-    }
-
-    public void SendData(byte[] data) {
+    public override void SendData(byte[] data) {
         try {
             port.Write(data, 0, data.Length);
         } catch (Exception e) {
@@ -39,29 +26,7 @@ public class SerialInterface : MonoBehaviour, IComInterface {
         }
     }
 
-    public void SendString(string s) {
-        SendData(Encoding.ASCII.GetBytes(s));
-    }
-
-    public byte[] Read() {
-        byte[] chunk;
-        return chunks.TryDequeue(out chunk) ? chunk : null;
-    }
-
-    public string ReadString() {
-        byte[] chunk = Read();
-        return chunk == null ? string.Empty : Encoding.Latin1.GetString(chunk);
-    }
-
-    public bool Available() {
-        return !chunks.IsEmpty;
-    }
-
-    public void SetOnDataCallback(Action callback) {
-        onData = callback;
-    }
-
-    public void ScanDevices() {
+    public override void ScanDevices() {
         devices = new List<string>(SerialPort.GetPortNames());
         string board = Environment.GetEnvironmentVariable("BOARD_SERIAL_PORT");
         if (!string.IsNullOrEmpty(board) && !devices.Contains(board)) {
@@ -69,15 +34,15 @@ public class SerialInterface : MonoBehaviour, IComInterface {
         }
     }
 
-    public bool IsActiveScan() {
+    public override bool IsActiveScan() {
         return false;
     }
 
-    public List<string> GetDeviceNames() {
+    public override List<string> GetDeviceNames() {
         return devices;
     }
 
-    public void ConnectDevice(string name) {
+    public override void ConnectDevice(string name) {
         chunks.Clear();
         try {
             port = new SerialPort(name, BaudRate);
@@ -90,11 +55,7 @@ public class SerialInterface : MonoBehaviour, IComInterface {
         }
     }
 
-    public bool IsDeviceConnected() {
-        return connected;
-    }
-
-    public void Disconnect() {
+    public override void Disconnect() {
         connected = false;
         if (port != null) {
             port.Close();
@@ -106,8 +67,7 @@ public class SerialInterface : MonoBehaviour, IComInterface {
         try {
             int n;
             while (connected && (n = own.BaseStream.Read(buffer, 0, buffer.Length)) > 0) {
-                chunks.Enqueue(buffer.AsSpan(0, n).ToArray());
-                onData?.Invoke();
+                Received(buffer.AsSpan(0, n).ToArray());
             }
         } catch (Exception e) {
             if (connected) {

@@ -5,30 +5,17 @@
  * right after. TCP has no scan; PairDevice connects by the fixed WiFi device name.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using UnityEngine;
 
-public class TCPInterface : MonoBehaviour, IComInterface {
+public class TCPInterface : ComLink {
 
     private TcpClient client;
     private NetworkStream ns;
-    private volatile bool connected;
-    private Action onData;
-    private readonly ConcurrentQueue<byte[]> chunks = new ConcurrentQueue<byte[]>();
 
-    public IComInterface GetInstance() {
-        return this;
-    }
-
-    public void SendByte(byte b) {
-        SendData(new byte[] { b });
-    }
-
-    public void SendData(byte[] data) {
+    public override void SendData(byte[] data) {
         try {
             ns.Write(data, 0, data.Length);
         } catch (Exception e) {
@@ -37,39 +24,17 @@ public class TCPInterface : MonoBehaviour, IComInterface {
         }
     }
 
-    public void SendString(string s) {
-        SendData(Encoding.ASCII.GetBytes(s));
-    }
+    public override void ScanDevices() { }
 
-    public byte[] Read() {
-        byte[] chunk;
-        return chunks.TryDequeue(out chunk) ? chunk : null;
-    }
-
-    public string ReadString() {
-        byte[] chunk = Read();
-        return chunk == null ? string.Empty : Encoding.Latin1.GetString(chunk);
-    }
-
-    public bool Available() {
-        return !chunks.IsEmpty;
-    }
-
-    public void SetOnDataCallback(Action callback) {
-        onData = callback;
-    }
-
-    public void ScanDevices() { }
-
-    public bool IsActiveScan() {
+    public override bool IsActiveScan() {
         return false;
     }
 
-    public List<string> GetDeviceNames() {
+    public override List<string> GetDeviceNames() {
         return new List<string>();
     }
 
-    public void ConnectDevice(string name) {
+    public override void ConnectDevice(string name) {
         string host = BKResources.WiFiAddress;
         int port = BKResources.WiFiPort;
         Uri uri;
@@ -81,11 +46,7 @@ public class TCPInterface : MonoBehaviour, IComInterface {
         new Thread(() => Receive(host, port)) { IsBackground = true }.Start();
     }
 
-    public bool IsDeviceConnected() {
-        return connected;
-    }
-
-    public void Disconnect() {
+    public override void Disconnect() {
         connected = false;
         if (client != null) {
             client.Close();
@@ -103,8 +64,7 @@ public class TCPInterface : MonoBehaviour, IComInterface {
             connected = true;
             int n;
             while (connected && (n = ns.Read(buffer, 0, buffer.Length)) > 0) {
-                chunks.Enqueue(buffer.AsSpan(0, n).ToArray());
-                onData?.Invoke();
+                Received(buffer.AsSpan(0, n).ToArray());
             }
         } catch (Exception e) {
             if (connected) {
