@@ -54,7 +54,7 @@ public class UpdateJobTests
             Assert.Equal(BKResources.HSSBitKitID, Scene.Find("IdText", out error).GetComponent<TMPro.TMP_Text>().text);
             Assert.DoesNotContain("ScorePrefab(Clone)", s.Show("UploaderView"));
             // the recovery core is fetched after the files
-            Assert.True(EngineHost.RunUntil(() => File.Exists(Path.Combine(s.Data, "COBRAZ80_MIN.bin")), 10f));
+            Assert.True(EngineHost.RunUntil(() => Directory.GetFiles(s.Data, "*_MIN.bin").Length == 1, 10f));
         }
     }
 
