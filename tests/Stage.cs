@@ -34,6 +34,11 @@ public sealed class Stage : IDisposable
         UpdatesStandIn.Tree.Write(www, host);
         http = Process.Start(new ProcessStartInfo("python3", "-m http.server --bind 127.0.0.1 --directory " + www + " " + httpPort)
             { RedirectStandardOutput = true, RedirectStandardError = true });
+        // the server logs each request: read its streams, or it blocks once the pipe is full
+        http.OutputDataReceived += (s, e) => { };
+        http.ErrorDataReceived += (s, e) => { };
+        http.BeginOutputReadLine();
+        http.BeginErrorReadLine();
         AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { http.Kill(); Directory.Delete(Root, true); } catch (Exception) { } };
         Console.SetOut(output);
         for (int i = 0; i < 100; i++)
