@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
 using UnityEngine;
 
@@ -47,6 +48,21 @@ public abstract class ComLink : MonoBehaviour, IComInterface {
 
     public bool IsDeviceConnected() {
         return connected;
+    }
+
+    // Queues what the stream gives until it ends or fails; a failure while linked is logged
+    protected void Pump(Stream stream, string link) {
+        byte[] buffer = new byte[4096];
+        try {
+            int n;
+            while (connected && (n = stream.Read(buffer, 0, buffer.Length)) > 0) {
+                Received(buffer.AsSpan(0, n).ToArray());
+            }
+        } catch (Exception e) {
+            if (connected) {
+                Debug.Log(link + ": " + e.Message);
+            }
+        }
     }
 
     protected void Received(byte[] chunk) {

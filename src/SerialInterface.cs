@@ -63,17 +63,7 @@ public class SerialInterface : ComLink {
     }
 
     private void Receive(SerialPort own) {
-        byte[] buffer = new byte[4096];
-        try {
-            int n;
-            while (connected && (n = own.BaseStream.Read(buffer, 0, buffer.Length)) > 0) {
-                Received(buffer.AsSpan(0, n).ToArray());
-            }
-        } catch (Exception e) {
-            if (connected) {
-                Debug.Log("Serial: " + e.Message);
-            }
-        }
+        Pump(own.BaseStream, "Serial");
         // A newer connection may have replaced this one already
         if (port == own) {
             connected = false;

@@ -54,7 +54,6 @@ public class TCPInterface : ComLink {
     }
 
     private void Receive(string host, int port) {
-        byte[] buffer = new byte[4096];
         TcpClient own = new TcpClient();
         client = own;
         try {
@@ -62,14 +61,9 @@ public class TCPInterface : ComLink {
             own.Connect(host, port);
             ns = own.GetStream();
             connected = true;
-            int n;
-            while (connected && (n = ns.Read(buffer, 0, buffer.Length)) > 0) {
-                Received(buffer.AsSpan(0, n).ToArray());
-            }
-        } catch (Exception e) {
-            if (connected) {
-                Debug.Log("TCP: " + e.Message);
-            }
+            Pump(ns, "TCP");
+        } catch (Exception) {
+            // not reached: the link stays down and BKManager's connect timeout reports it
         }
         // A newer connection may have replaced this one already
         if (client == own) {
