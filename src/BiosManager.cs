@@ -1029,6 +1029,8 @@ public class BiosManager : MonoBehaviour
         stream.isSendRequest = false;
         Xmodem.state = -1;
         requestState = -1;
+        readCnt = 0;
+        isPageDump = false;
         ackTime = 0;
         // From here Update does nothing else until the handshake ends or times out.
         isACKRequest = true;
@@ -2333,7 +2335,7 @@ public class BiosManager : MonoBehaviour
                     {
                         data = helper.Read();
 
-                        // readCnt returns to 0 only when a binary reply ends.
+                        // readCnt returns to 0 when a binary reply ends or a handshake starts.
                         data.CopyTo(cmdResponseData, readCnt);
                         readCnt += data.Length;
 

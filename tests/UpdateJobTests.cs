@@ -104,7 +104,7 @@ public class UpdateJobTests
     [Fact]
     public void BiosUpdateInstallsAndTheBoardDisconnects()
     {
-        using (Stage s = new Stage())
+        using (Stage s = new Stage(bios: 10))
         {
             s.Connect(2);
             s.Do("click UpdatesButton", "click BiosButton");
@@ -117,6 +117,16 @@ public class UpdateJobTests
             s.Do("wait 0.5");
             Assert.Contains("MainConnectButton: " + BKResources.ComConnect, s.Show("MainConnectButton"));
             Assert.DoesNotContain("Exception", s.Output);
+
+            // after a restart the board runs the bios it received
+            EngineHost.Clear();
+            Scene.Build();
+            s.Do("wait 1", "click MainConnectButton", "wait 0.5", "click WifiOK");
+            Assert.True(s.Until("CMD: get-fat2"));
+            Assert.True(UntilCount(s, "Install filter from the FAT", 3));
+            string info = s.Show("BiosInfo");
+            Assert.Contains("BiosVersion: 14", info);
+            Assert.Contains("Bios is up to date.", info);
         }
     }
 
