@@ -213,7 +213,7 @@ public class HomebrewJobTests
             // the beta update's grx01 is a "GD" packed file; the source is switched, no key made
             s.Until("Firmware files downloaded.", 10f);
             Scene.Bios.SetBetaUpdate(true);
-            EngineHost.RunUntil(() => s.Output.Split("Firmware files downloaded.").Length > 2, 10f);
+            s.UntilCount("Firmware files downloaded.", 2, 10f);
             Assert.Equal("GD", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(s.Data, "beta", "grx01.bin")), 0, 2));
             Open(s);
             Add(s, "space_hack.zip");

@@ -169,12 +169,12 @@ public class LinkJobTests
             s.Connect(2);
             // a mistyped page: a text error where the app waits for its page, then a reconnect
             s.Do("/cmd get-page 300", "wait 1", "click MainConnectButton", "wait 1", "click MainConnectButton", "wait 0.3", "click WifiOK");
-            Assert.True(EngineHost.RunUntil(() => Regex.Matches(s.Output, "Install filter from the FAT").Count == 2, 20f));
+            Assert.True(s.UntilCount("Install filter from the FAT", 2));
             s.Do("wait 1");
             Assert.Contains("Astro Chase", s.Show("InstalledView"));
             Assert.Contains("DISCONNECT", s.Show("MainConnectButton"));
             s.Do("/cmd free");
-            Assert.True(EngineHost.RunUntil(() => Regex.Matches(s.Output, "CMD: free").Count == 3, 10f));
+            Assert.True(s.UntilCount("CMD: free", 3, 10f));
             Assert.DoesNotContain("Exception", s.Output);
         }
     }

@@ -79,6 +79,12 @@ public sealed class Stage : IDisposable
         return EngineHost.RunUntil(() => Output.Contains(text), seconds);
     }
 
+    /// <summary>Runs frames until the output since the last mark holds the text at least the given number of times.</summary>
+    public bool UntilCount(string text, int times, float seconds = 20f)
+    {
+        return EngineHost.RunUntil(() => Output.Split(text).Length > times, seconds);
+    }
+
     /// <summary>What was printed since the test began.</summary>
     public string Output => output.Text;
 

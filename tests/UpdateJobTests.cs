@@ -12,12 +12,6 @@ public class UpdateJobTests
         return Regex.Matches(text, Regex.Escape(part)).Count;
     }
 
-    // Runs frames until the output holds the text n times
-    static bool UntilCount(Stage s, string text, int n, float seconds = 20f)
-    {
-        return EngineHost.RunUntil(() => Count(s.Output, text) >= n, seconds);
-    }
-
     static byte[] Image(Stage s, string name)
     {
         lock (s.Board.State)
@@ -91,12 +85,12 @@ public class UpdateJobTests
 
             // wizard on (the default): every file whose CRC the board holds is skipped
             s.Do("click UpdateInfoOK", "click FirmButton");
-            Assert.True(UntilCount(s, "Update finished.", 2, 30f));
+            Assert.True(s.UntilCount("Update finished.", 2, 30f));
             Assert.Equal(7, Count(s.Output, "Skipping file - CRC Match"));
 
             // wizard off: every file sent again, with no CRC asked first
             s.Do("click UpdateInfoOK", "click WizardButton", "click FirmButton");
-            Assert.True(UntilCount(s, "CMD: update-data", 2));
+            Assert.True(s.UntilCount("CMD: update-data", 2));
             Assert.Equal(2, Count(s.Output, "CMD: get-pref sys_data"));
         }
     }
@@ -123,7 +117,7 @@ public class UpdateJobTests
             Scene.Build();
             s.Do("wait 1", "click MainConnectButton", "wait 0.5", "click WifiOK");
             Assert.True(s.Until("CMD: get-fat2"));
-            Assert.True(UntilCount(s, "Install filter from the FAT", 3));
+            Assert.True(s.UntilCount("Install filter from the FAT", 3));
             string info = s.Show("BiosInfo");
             Assert.Contains("BiosVersion: 14", info);
             Assert.Contains("Bios is up to date.", info);
@@ -145,7 +139,7 @@ public class UpdateJobTests
             Assert.Equal(100 * 128, Image(s, "fpga 1").Length);
 
             s.Do("click Repair226");
-            Assert.True(UntilCount(s, "Update finished.", 2));
+            Assert.True(s.UntilCount("Update finished.", 2));
             Assert.Equal(36 * 128, Saved(s, 226).Length);
             Assert.DoesNotContain("CMD: save 225", s.Output);
 
@@ -201,7 +195,7 @@ public class UpdateJobTests
             Assert.True(s.Until("Firmware files downloaded."));
             // the key check stays in force: the beta source is entered behind it
             Scene.Bios.SetBetaUpdate(true);
-            Assert.True(UntilCount(s, "Firmware files downloaded.", 2));
+            Assert.True(s.UntilCount("Firmware files downloaded.", 2));
             Assert.True(File.Exists(Path.Combine(s.Data, "beta", "sys_core.bin")));
             Assert.True(Scene.Bios.betaLabel.activeSelf);
             Assert.Contains("Beta 43", s.Show("NotesPanel"));
