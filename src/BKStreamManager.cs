@@ -21,7 +21,8 @@ public class BKStreamManager : MonoBehaviour {
     public bool isReceiveRequest, isSendRequest, isSendError;
     public int receivedBytes;
     /// <summary>
-    /// EOT is sent only when packet_number, counted in 128-byte units, equals this value exactly.
+    /// EOT is sent once packet_number, counted in 128-byte units, reaches this value; the last
+    /// packet may run past it, padded with zeros.
     /// </summary>
     public int blocks;
 
@@ -63,6 +64,7 @@ public class BKStreamManager : MonoBehaviour {
 
     public void SetFilePath(string path) {
 
+        fs?.Dispose();
         fs = null;
         eotSent = false;
         // A failed open is only logged and fs stays null: the read loop in SendData is then
@@ -127,7 +129,7 @@ public class BKStreamManager : MonoBehaviour {
                 // packet_number counts 128-byte units, so a 512-byte packet advances it by 4. With
                 // blocks = 16, it goes 0, 4, 8, 12, 16 and EOT follows the fourth ACK.
                 Xmodem.packet_number += multipleBy;
-                if (Xmodem.packet_number == blocks) {
+                if (Xmodem.packet_number >= blocks) {
                     SendEOT();
                     return;
                 }
@@ -149,6 +151,7 @@ public class BKStreamManager : MonoBehaviour {
 
                 if (amt != 128 * multipleBy) {
                     Debug.Log("Read OVERRUN [" + Xmodem.packet_number + "] " + amt + " bytes");
+                    Array.Clear(buffer, amt, (128 * multipleBy) - amt);
                 }
 
             }

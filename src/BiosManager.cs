@@ -1307,10 +1307,10 @@ public class BiosManager : MonoBehaviour
                             crc_check = true;
                         }
 
-                        // 512 blocks is the default when the size attribute is empty or does not
-                        // parse.
+                        // 512 blocks is the default when the size attribute is missing, empty or
+                        // does not parse.
                         int blocks = 512;
-                        string sizeStr = command.Attributes["size"].Value;
+                        string sizeStr = command.Attributes["size"]?.Value;
                         if (sizeStr is not null && sizeStr != string.Empty)
                             int.TryParse(sizeStr, out blocks);
 
@@ -1326,7 +1326,7 @@ public class BiosManager : MonoBehaviour
 
                     Debug.Log(command.OuterXml);
                 }
-                else if (cmdIndex == commands.Count && !isCMDRequest && !isUpdateRequest && !isDownloadRequest)
+                else if (cmdIndex == commands.Count && !isCMDRequest && !isUpdateRequest && !isDownloadRequest && !stream.isSendError)
                 {
                     // Reached only after the last command's request has fully finished.
                     scriptState = 3; // Finish
@@ -2051,7 +2051,7 @@ public class BiosManager : MonoBehaviour
                     string filename = Path.GetFileName(downloadPath);
                     // The directory part is found by removing the file name from the path, and the
                     // file is created before its bytes are appended.
-                    FileBrowserHelpers.CreateFileInDirectory(downloadPath.Replace(filename, string.Empty), filename);
+                    FileBrowserHelpers.CreateFileInDirectory(downloadPath.Substring(0, downloadPath.Length - filename.Length), filename);
                     // Writes stream.receivedBytes bytes from the stream's shared sector buffer.
                     FileBrowserHelpers.AppendBytesToFile(downloadPath, BKStreamManager.sector, stream.receivedBytes);
                     requestState = 2;
@@ -2153,8 +2153,9 @@ public class BiosManager : MonoBehaviour
             }
             catch (System.Exception ex)
             {
-                // On failure, isUpdateValid keeps its old value and the document stays empty, so
-                // nothing below runs.
+                // On failure the document stays empty and isUpdateValid is cleared, so nothing
+                // below runs and no update uses the old script.
+                isUpdateValid = false;
                 Debug.Log("Error loading update xml: " + ex.ToString());
                 return;
             }
@@ -2169,7 +2170,7 @@ public class BiosManager : MonoBehaviour
         // update id
         int.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["id"].Value, out updateID);
         float biosVal;
-        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bios"].Value, out biosVal);
+        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bios"].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out biosVal);
         // The bios attribute is parsed as a float and truncated, so "14.5" gives 14.
         biosID = (int)biosVal;
         // When the xml arrives after the board reported its bios, the bios check is redone with
@@ -2177,9 +2178,9 @@ public class BiosManager : MonoBehaviour
         if (!isTestMode && biosVersion > 0 && helper is not null && helper.IsDeviceConnected()) // re-check when update loads after
             isBiosUpdated = CheckBiosVersion(biosVersion);
         // Check for app update
-        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["app"].Value, out appID);
+        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["app"].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out appID);
         // bundleID together with updateID forms the cache key from GetBundleID.
-        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bundle"].Value, out bundleID);
+        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bundle"].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out bundleID);
 
         // The script whose id matches updateID. updateID came from the first script, so this
         // selects that same script.
@@ -2187,6 +2188,7 @@ public class BiosManager : MonoBehaviour
 
         // Match targets
         targets.Clear();
+        crcs.Clear();
         foreach (XmlNode node in _script.SelectNodes("target"))
         {
             string id = string.Empty;
@@ -2456,6 +2458,7 @@ public class BiosManager : MonoBehaviour
             targets[key] = path; // Update target path
             failed.Remove(key);
         }
+        uwr.Dispose();
         downloaded++;
         // Progress is finished downloads over downloads started so far.
         UpdateProgressBar((downloaded / (float)fileIndex), string.Empty, string.Empty);
@@ -2938,7 +2941,8 @@ public class BiosManager : MonoBehaviour
         float v;
         // Text after the first '-' is dropped and the banner removed. A reply ending in "
         // 14.2-abc" gives 14.2, and the version returned is 14.
-        float.TryParse(version.Split('-', System.StringSplitOptions.None)[0].Replace("BitKit Bios", string.Empty).Trim(), out v);
+        float.TryParse(version.Split('-', System.StringSplitOptions.None)[0].Replace("BitKit Bios", string.Empty).Trim(),
+            System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v);
         // Above 7.5, commands go in one piece. Serial uses mode 3, TCP the configured speed, and
         // anything else mode 2.
         if (v > 7.5f)

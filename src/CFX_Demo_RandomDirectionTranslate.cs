@@ -1,6 +1,6 @@
 /*
  * Start builds a random unit direction, scales it per component by axis and adds baseDir; Update
- * then moves along it in local space at speed per second, adding gravity when set.
+ * then moves along it in local space at speed per second, adding world-space gravity when set.
  */
 using UnityEngine;
 
@@ -26,6 +26,6 @@ public class CFX_Demo_RandomDirectionTranslate : MonoBehaviour
     {
         transform.Translate(dir * speed * Time.deltaTime);
         if (gravity)
-            transform.Translate(Physics.gravity * Time.deltaTime);
+            transform.Translate(Physics.gravity * Time.deltaTime, Space.World);
 	}
 }

@@ -1286,6 +1286,7 @@ public class GameInterface: MonoBehaviour {
 		GameObject romInstalledContent = installedList.transform.Find("Viewport").transform.Find("ItemsButtons").gameObject;
 		
 		romIDS.Clear();
+		removeIDS.Clear();
 		foreach (var obj in installedButtons) {
 			Destroy(obj);
 		}

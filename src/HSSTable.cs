@@ -39,8 +39,7 @@ public class HSSTable
     /// </summary>
     public bool isManifestValid;
     /// <summary>
-    /// Output document, created only when the manifest loaded, and rebuilt by each non-test
-    /// GetScoresXml call.
+    /// Output document, created when the manifest loaded, and rebuilt by each GetScoresXml call.
     /// </summary>
     XmlDocument xmlScores;
     // Suggests a problem (page fails to parse, parse field lists
@@ -108,9 +107,9 @@ public class HSSTable
             // Test for alt ROMS
             if (lastRomID.Contains("-"))
             {
-                // For an alt-ROM id such as "120-2" only the part before the dash is used, giving
-                // 120, while a plain "120" below gives 121, one past it.
-                maxRomID = int.Parse(lastRomID.Split('-')[0]);
+                // For an alt-ROM id such as "120-2" the part before the dash is used, giving 121,
+                // one past it, as a plain "120" below does.
+                maxRomID = int.Parse(lastRomID.Split('-')[0]) + 1;
             }
             else
             {
@@ -136,10 +135,11 @@ public class HSSTable
     /// <returns>The scores XML.</returns>
     public XmlDocument GetScoresXml(bool test)
     {
-        // The test branch reloads the existing document, so it relies on the constructor having
-        // created xmlScores.
+        // The test branch loads the sample scores into a new document, so it works whether or not
+        // the manifest loaded.
         if (test) 
         {
+            xmlScores = new XmlDocument();
             xmlScores.LoadXml(testXmlScores);
         }
         else 
@@ -216,7 +216,7 @@ public class HSSTable
     {
         // The id is placed between double quotes in the XPath, so a string id like "120-2" matches
         // that alt-ROM entry exactly.
-        return manifest.DocumentElement.SelectSingleNode("//manifest/game[@id=\"" + id + "\"]");
+        return manifest.DocumentElement?.SelectSingleNode("//manifest/game[@id=\"" + id + "\"]");
     }
 
     /// <summary>
@@ -226,7 +226,7 @@ public class HSSTable
     /// <param name="id">Identifier.</param>
     public XmlNode GetGameByID(int id)
     {
-        return manifest.DocumentElement.SelectSingleNode("//manifest/game[@id=\"" + id.ToString() + "\"]");
+        return manifest.DocumentElement?.SelectSingleNode("//manifest/game[@id=\"" + id.ToString() + "\"]");
     }
 
     /// <summary>
@@ -304,15 +304,16 @@ public class HSSTable
         if (scoreRecord.Attributes["parse"] != null && scoreRecord.Attributes["parse"].Value != String.Empty) {
             string[] parsePattern = scoreRecord.Attributes["parse"].Value.Split(',');
             try {
-                // A non-number, or more than eight values, throws; values parsed before that point
-                // are kept and the page is still decoded.
+                // A non-number, or more than eight values, throws; the page is then warned about
+                // once and skipped.
                 for (int i= 0; i < parsePattern.Length; i++)
                     parse[i] = int.Parse(parsePattern[i]);
                 if (parsePattern.Length == 8)
                     offset = parse[7];
                     
             } catch (Exception e) {
-                Debug.Log("ROMID " + romID.ToString() + " : " + e.ToString());
+                WarnPage(romID, game, "parse attribute " + e.Message + ", page skipped");
+                return;
             }
         }
 

@@ -407,10 +407,17 @@ public class HomebrewInterface : MonoBehaviour
         {
             interfaceDisabled = true;
             boardRead = false;
+            bool running = Busy;
             steps.Clear();
             current = null;
             entries.Clear();
             DrawList();
+            // A running sequence ends as failed: its panel closes and its end callback runs.
+            if (running)
+            {
+                failure = "Homebrew sync failed. Check the connection and try again.";
+                EndSteps();
+            }
         }
         else if (connected && interfaceDisabled && !Busy)
         {
@@ -944,6 +951,7 @@ public class HomebrewInterface : MonoBehaviour
                     e.grx = GrxCodec.Convert(image.GetPixels32(), image.width, image.height,
                         Horizontal(e), e.options).block;
                 }
+                Destroy(image);
             }
             if (e.grx == null)
             {
@@ -1094,10 +1102,12 @@ public class HomebrewInterface : MonoBehaviour
         Texture2D image = new Texture2D(2, 2, TextureFormat.RGBA32, false);
         if (!image.LoadImage(bytes))
         {
+            Destroy(image);
             yield break;
         }
         pictureResult = GrxCodec.Convert(image.GetPixels32(), image.width, image.height,
             DialogHorizontal(), FitOptions());
+        Destroy(image);
         // The chosen file is copied under a name built from the current ticks, so the entry keeps
         // a source that Turn can re-encode later.
         pictureImage = System.IO.Path.Combine(Homebrew.Dir, "picture"

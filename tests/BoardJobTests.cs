@@ -21,9 +21,16 @@ public class BoardJobTests
     {
         using (Stage s = new Stage())
         {
+            // the highest id, whose alt-ROM entry ends the manifest
+            lock (s.Board.State)
+            {
+                s.Board.State.Hss[13 * 256] = 14;
+                s.Board.State.Hss[13 * 256 + 2] = 0x55;
+            }
             s.Connect(2);
             s.Do("click ScoresButton", "click ReadScores");
             Assert.True(s.Until("Bumper Cars [2] = 87650"));
+            Assert.True(s.Until("Giant Robo [13] = 55000"));
             s.Do("wait 0.3");
             string view = s.Show("UploaderView");
             Assert.DoesNotContain("(inactive)", view);
@@ -39,6 +46,14 @@ public class BoardJobTests
             Assert.Contains("Score: 234000", view);
             Assert.Contains("Score: 1980540", view);
             Assert.DoesNotContain("Astro Chase", view);
+
+            // the sample scores with no manifest loaded
+            string manifest = Path.Combine(Stage.Root, "www", "bkm", "updates", "K9", "manifest.xml");
+            EngineHost.Clear();
+            File.Move(manifest, manifest + ".off");
+            try { Scene.Build(); } finally { File.Move(manifest + ".off", manifest); }
+            s.Do("click ScoresButton", "click TestScores", "wait 0.2");
+            Assert.Contains("Score: 234000", s.Show("UploaderView"));
         }
     }
 

@@ -183,9 +183,12 @@ public class GameJobTests
         using (Stage s = new Stage())
         {
             s.Connect(2);
+            // unticked, then shown ticked again when the added games rebuild the list: kept
+            s.Do("toggle \"Astro Chase\" off");
             AddZips(s, "delta.zip", "hydra.zip", "ion.zip");
             s.Do("click AddGamesButton", "toggle \"Bumper Cars\" off");
             Sync(s, 5);
+            Assert.NotNull(Saved(s, 1));
             Assert.Contains("Game list has been synced!", s.Show("GamesInfoPanel"));
             string shown = s.Show("InstalledView");
             Assert.Contains("Ion Storm", shown);

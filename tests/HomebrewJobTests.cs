@@ -102,6 +102,13 @@ public class HomebrewJobTests
             Assert.Equal("Homebrew list has been synced!", Sync(s));
             Assert.Equal("12-SPACE HACK@", board.GetPref("kb1"));
             ShowsSamplePicture(Block(s, 0), false);
+
+            // the board drops the link during an upload: the sync ends as failed
+            Add(s, "space_hack.zip");
+            s.Do("click HomebrewSync");
+            Assert.True(s.UntilCount("CMD: save", 3));
+            s.Board.Stop();
+            Assert.Equal("Homebrew sync failed. Check the connection and try again.", Info(s));
         }
     }
 

@@ -1,6 +1,8 @@
 // Jobs of the updates (shared/JOBS.md 1, 8-14 and 16's testfat), through the example's scene, the
 // update server stand-in and the board stand-in.
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -78,7 +80,9 @@ public class UpdateJobTests
             Assert.Contains("Firmware update installed.", s.Show("UpdateInfoPanel"));
             Assert.Equal(36 * 128, Saved(s, 225).Length);
             Assert.Empty(Saved(s, 224));
+            // 99 blocks in 256-byte packets, then EOT; the cmd with no size sends 512 blocks
             Assert.Equal(100 * 128, Image(s, "fpga 2").Length);
+            Assert.Equal(512 * 128, Image(s, "grx 2").Length);
             lock (s.Board.State)
                 Assert.Equal("42", s.Board.State.Prefs["pkg"]);
             Assert.Contains("Firmware is up to date.", s.Show("FirmInfo"));
@@ -98,29 +102,46 @@ public class UpdateJobTests
     [Fact]
     public void BiosUpdateInstallsAndTheBoardDisconnects()
     {
-        using (Stage s = new Stage(bios: 10))
+        // a locale whose decimal separator is a comma reads the board's "10.0" all the same
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+        try
         {
-            s.Connect(2);
-            s.Do("click UpdatesButton", "click BiosButton");
-            Assert.True(s.Until("Update finished."));
-            Assert.Contains("Bios update installed.", s.Show("UpdateInfoPanel"));
-            // the board takes the file once the EOT stands alone
-            Assert.True(s.Until("update-bios -> 11264 bytes received"));
-            Assert.Equal(88 * 128, Image(s, "bios").Length);
-            Assert.True(s.Until("Connection Failed"));
-            s.Do("wait 0.5");
-            Assert.Contains("MainConnectButton: " + BKResources.ComConnect, s.Show("MainConnectButton"));
-            Assert.DoesNotContain("Exception", s.Output);
+            using (Stage s = new Stage(bios: 10))
+            {
+                Assert.Contains("BiosVersion: 10", s.Connect(2).Show("BiosInfo"));
+                s.Do("click UpdatesButton", "click BiosButton");
+                Assert.True(s.Until("Update finished."));
+                Assert.Contains("Bios update installed.", s.Show("UpdateInfoPanel"));
+                // the board takes the file once the EOT stands alone
+                Assert.True(s.Until("update-bios -> 11264 bytes received"));
+                Assert.Equal(88 * 128, Image(s, "bios").Length);
+                Assert.True(s.Until("Connection Failed"));
+                s.Do("wait 0.5");
+                Assert.Contains("MainConnectButton: " + BKResources.ComConnect, s.Show("MainConnectButton"));
+                Assert.DoesNotContain("Exception", s.Output);
 
-            // after a restart the board runs the bios it received
-            EngineHost.Clear();
-            Scene.Build();
-            s.Do("wait 1", "click MainConnectButton", "wait 0.5", "click WifiOK");
-            Assert.True(s.Until("CMD: get-fat2"));
-            Assert.True(s.UntilCount("Install filter from the FAT", 3));
-            string info = s.Show("BiosInfo");
-            Assert.Contains("BiosVersion: 14", info);
-            Assert.Contains("Bios is up to date.", info);
+                // after a restart the board runs the bios it received
+                EngineHost.Clear();
+                Scene.Build();
+                s.Do("wait 1", "click MainConnectButton", "wait 0.5", "click WifiOK");
+                Assert.True(s.Until("CMD: get-fat2"));
+                Assert.True(s.UntilCount("Install filter from the FAT", 3));
+                string info = s.Show("BiosInfo");
+                Assert.Contains("BiosVersion: 14", info);
+                Assert.Contains("Bios is up to date.", info);
+
+                // an upload that stalls (its file gone) ends as an error, not as installed
+                File.Delete(Path.Combine(s.Data, "bios.bin"));
+                s.Do("click UpdatesButton", "click BiosButton");
+                Assert.True(s.Until("Upload error - Update aborted.", 60f));
+                Assert.Contains("Error uploading data.", s.Show("ErrorPanel"));
+            }
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            CultureInfo.DefaultThreadCurrentCulture = null;
         }
     }
 
@@ -164,8 +185,8 @@ public class UpdateJobTests
             s.Do("click UpdateInfoOK", "click RepairLocal3", "pick " + Path.Combine(Stage.Samples, "fpga_a.bin"));
             Assert.True(s.Until("Update finished."));
             Assert.Equal(File.ReadAllBytes(Path.Combine(Stage.Samples, "fpga_a.bin")), Image(s, "fpga 1"));
-            // the rest of the group from the downloaded files
-            Assert.Equal(File.ReadAllBytes(Path.Combine(s.Data, "fpga_b.bin")), Image(s, "fpga 2"));
+            // the rest of the group from the downloaded files (99 blocks, sent as 100)
+            Assert.Equal(File.ReadAllBytes(Path.Combine(s.Data, "fpga_b.bin")).Concat(new byte[128]), Image(s, "fpga 2"));
 
             // a cancelled pick sends nothing
             s.Do("click RepairLocal3", "pick", "wait 1");
