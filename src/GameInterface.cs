@@ -261,6 +261,9 @@ public class GameInterface: MonoBehaviour {
 		// frame while the device stays disconnected. Enabling only clears the flag; Update
 		// rebuilds the list.
 		if (!enable && !interfaceDisabled) {
+			// A sync cut short by the disconnect closes its progress panel.
+			if (syncState != -1)
+				CloseDialog(progressPanel);
 			Reset();
 			UpdateFreeText(string.Empty);
 			interfaceDisabled = true;

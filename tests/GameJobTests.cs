@@ -102,6 +102,13 @@ public class GameJobTests
             shown = s.Show("InstalledView");
             Assert.Contains("(3)", shown);
             Assert.Contains("SegmentAdd: [00]", shown);
+
+            // the board drops the link during a sync: its progress panel closes
+            AddZips(s, "delta.zip");
+            s.Do("click AddGamesButton", "click GamesSync");
+            Assert.True(s.Until("CMD: save 4,2"));
+            s.Board.Stop();
+            Assert.True(EngineHost.RunUntil(() => Scene.Games.progressPanel.GetComponent<Animator>().GetBool("isHidden"), 5f));
         }
     }
 
