@@ -17,6 +17,7 @@ using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
@@ -2170,7 +2171,7 @@ public class BiosManager : MonoBehaviour
         // update id
         int.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["id"].Value, out updateID);
         float biosVal;
-        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bios"].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out biosVal);
+        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bios"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out biosVal);
         // The bios attribute is parsed as a float and truncated, so "14.5" gives 14.
         biosID = (int)biosVal;
         // When the xml arrives after the board reported its bios, the bios check is redone with
@@ -2178,9 +2179,9 @@ public class BiosManager : MonoBehaviour
         if (!isTestMode && biosVersion > 0 && helper is not null && helper.IsDeviceConnected()) // re-check when update loads after
             isBiosUpdated = CheckBiosVersion(biosVersion);
         // Check for app update
-        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["app"].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out appID);
+        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["app"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out appID);
         // bundleID together with updateID forms the cache key from GetBundleID.
-        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bundle"].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out bundleID);
+        float.TryParse(xmlUpdate.DocumentElement.SelectSingleNode("//script").Attributes["bundle"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out bundleID);
 
         // The script whose id matches updateID. updateID came from the first script, so this
         // selects that same script.
@@ -2941,8 +2942,7 @@ public class BiosManager : MonoBehaviour
         float v;
         // Text after the first '-' is dropped and the banner removed. A reply ending in "
         // 14.2-abc" gives 14.2, and the version returned is 14.
-        float.TryParse(version.Split('-', System.StringSplitOptions.None)[0].Replace("BitKit Bios", string.Empty).Trim(),
-            System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v);
+        float.TryParse(version.Split('-', System.StringSplitOptions.None)[0].Replace("BitKit Bios", string.Empty).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v);
         // Above 7.5, commands go in one piece. Serial uses mode 3, TCP the configured speed, and
         // anything else mode 2.
         if (v > 7.5f)
