@@ -19,7 +19,7 @@ public class BKResources {
     public static int PackSectorLimit(int biosVersion) {
         // Example: BIOS 13 allows 48 sectors, and BIOS 14 or later allows 64; the GamesNeedBios
         // and GamesTooLarge texts quote the same limits.
-        return (biosVersion < 14) ? MaxPackSectorsOld : MaxPackSectors;
+        return (biosVersion < BigPackBios) ? MaxPackSectorsOld : MaxPackSectors;
     }
 
     // Menu IDs: 0-223 and 256-285 games, 224-254 and 480-510 cores
@@ -38,7 +38,7 @@ public class BKResources {
     public static bool BiosTakesId(int id, int biosVersion) {
         // Example: ID 280 is refused by BIOS 13 but accepted by BIOS 14; any ID up to 255 is
         // accepted by every BIOS.
-        return id <= FatRecords || biosVersion >= 14;
+        return id <= FatRecords || biosVersion >= RomIdBios;
     }
 
     // Combined range. Returns -1 if not a valid index.

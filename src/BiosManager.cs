@@ -233,7 +233,7 @@ public class BiosManager : MonoBehaviour
     /// denominator.
     /// </summary>
     private int downloadBlocks = 512;
-    private string downloadBar = "ProgressBar_Update";
+    private string downloadBar = DefaultDownloadBar;
     private bool downloadKeepsPanel = false;
     private const string DefaultDownloadBar = "ProgressBar_Update";
     private bool isAppCurrent = false;
@@ -336,7 +336,7 @@ public class BiosManager : MonoBehaviour
 
         // isAppCurrent stays false when the app is too old, and ToggleUpdateInfo then keeps the
         // firmware buttons disabled.
-        if (appID > 10.0f)
+        if (appID > BKResources.AppVersion)
         {
             biosPanel.GetComponentInChildren<TMP_Text>().text = ("App version (%) is available\n" +
                 "from dalmeto.com/downloads\n\n" +
@@ -357,14 +357,14 @@ public class BiosManager : MonoBehaviour
         {
             ackTime += Time.deltaTime;
             timer += Time.deltaTime;
-            if (ackTime > 5.0f && !ackTimeout)
+            if (ackTime > BKResources.ComAck1Timeout && !ackTimeout)
             {
                 Debug.Log("ACK TIMEOUT.. SENDING CR/LN");
                 ackTimeout = true;
                 helper.SendByte(13);
                 helper.SendByte(10);
             }
-            else if (ackTime > 10.0f)
+            else if (ackTime > BKResources.ComAck2Timeout)
             {
                 Debug.Log("ACK TIMEOUT");
                 ackTimeout = false;
@@ -454,21 +454,20 @@ public class BiosManager : MonoBehaviour
             // frame.
             if (biosPanel.GetComponent<Animator>().GetBool("isHidden"))
             {
-                biosPanel.GetComponentInChildren<TMP_Text>().text = ("Internet connection not found.\n\nCheck settings and restart app");
+                biosPanel.GetComponentInChildren<TMP_Text>().text = BKResources.ComLoadData;
                 bkManager.GetComponent<BKManager>().OpenDialog(biosPanel);
             }
         }
         // High Score Disabled
-        else if (configManager.GetComponent<ConfigManager>().GetComMethod() != 2 && Application.internetReachability == NetworkReachability.NotReachable && biosPanel.GetComponent<Animator>().GetBool("isHidden"))
+        else if (configManager.GetComponent<ConfigManager>().GetComMethod() != BKResources.ComMethodWiFi && Application.internetReachability == NetworkReachability.NotReachable && biosPanel.GetComponent<Animator>().GetBool("isHidden"))
         {
-            biosPanel.GetComponentInChildren<TMP_Text>().text = ("Internet connection not found.\n\nCheck settings and click OK");
+            biosPanel.GetComponentInChildren<TMP_Text>().text = BKResources.ComNetwork;
             bkManager.GetComponent<BKManager>().OpenDialog(biosPanel);
         }
 
         if (stream != null && stream.isSendError && errorPanel.GetComponent<Animator>().GetBool("isHidden"))
         {
-            errorPanel.GetComponentsInChildren<TMP_Text>()[0].text = ("Error uploading data.\n\nReboot BitKit2 and restart app,\n" + 
-                "then try the update again.\n");
+            errorPanel.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.UpdatesSendError;
             OpenDialog(errorPanel);
         }
     }
@@ -528,30 +527,30 @@ public class BiosManager : MonoBehaviour
 
         if(v1 >= updateID)
         {
-            firmInfo.GetComponentsInChildren<TMP_Text>()[3].text = "RE-INSTALL";
-            firmInfo.GetComponentsInChildren<TMP_Text>()[2].text = "Firmware is up to date.";
+            firmInfo.GetComponentsInChildren<TMP_Text>()[3].text = BKResources.UpdatesButtonReinstall;
+            firmInfo.GetComponentsInChildren<TMP_Text>()[2].text = BKResources.UpdatesFirmReinstall;
             firmInfo.GetComponentsInChildren<TMP_Text>()[2].GetComponentInChildren<Image>().sprite = greenInfo;
             firmInfo.GetComponentInChildren<Button>().image.sprite = greenButton;
         }
         else
         {
-            firmInfo.GetComponentsInChildren<TMP_Text>()[3].text = "UPDATE";
-            firmInfo.GetComponentsInChildren<TMP_Text>()[2].text = "New firmware update (%) is available.".Replace("%", updateID.ToString());
+            firmInfo.GetComponentsInChildren<TMP_Text>()[3].text = BKResources.UpdatesButtonUpdate;
+            firmInfo.GetComponentsInChildren<TMP_Text>()[2].text = BKResources.UpdatesFirmUpdate.Replace("%", updateID.ToString());
             firmInfo.GetComponentsInChildren<TMP_Text>()[2].GetComponentInChildren<Image>().sprite = redInfo;
             firmInfo.GetComponentInChildren<Button>().image.sprite = redButton;
         }
 
         if(isBiosUpdated)
         {
-            biosInfo.GetComponentsInChildren<TMP_Text>()[3].text = "RE-INSTALL";
-            biosInfo.GetComponentsInChildren<TMP_Text>()[2].text = "Bios is up to date.";
+            biosInfo.GetComponentsInChildren<TMP_Text>()[3].text = BKResources.UpdatesButtonReinstall;
+            biosInfo.GetComponentsInChildren<TMP_Text>()[2].text = BKResources.UpdatesBiosReinstall;
             biosInfo.GetComponentsInChildren<TMP_Text>()[2].GetComponentInChildren<Image>().sprite = greenInfo;
             biosInfo.GetComponentInChildren<Button>().image.sprite = greenButton;
         }
         else
         {
-            biosInfo.GetComponentsInChildren<TMP_Text>()[3].text = "UPDATE";
-            biosInfo.GetComponentsInChildren<TMP_Text>()[2].text = "New Bios update (%) is available.".Replace("%", biosID.ToString());
+            biosInfo.GetComponentsInChildren<TMP_Text>()[3].text = BKResources.UpdatesButtonUpdate;
+            biosInfo.GetComponentsInChildren<TMP_Text>()[2].text = BKResources.UpdatesBiosUpdate.Replace("%", biosID.ToString());
             biosInfo.GetComponentsInChildren<TMP_Text>()[2].GetComponentInChildren<Image>().sprite = redInfo;
             biosInfo.GetComponentInChildren<Button>().image.sprite = redButton;
         }
@@ -561,9 +560,9 @@ public class BiosManager : MonoBehaviour
         if (!isAppCurrent || !isBiosUpdated)
         {
             if (!isAppCurrent)
-                infoText.GetComponentInChildren<TMP_Text>().text = "Please update BitKit2 app to enable firmware update.\n";
+                infoText.GetComponentInChildren<TMP_Text>().text = BKResources.UpdatesAppExpired;
             else
-                infoText.GetComponentInChildren<TMP_Text>().text = "Please update Bios to enable firmware update.\n";
+                infoText.GetComponentInChildren<TMP_Text>().text = BKResources.UpdatesBiosExpired;
         }
         else
         {
@@ -633,10 +632,10 @@ public class BiosManager : MonoBehaviour
     {
         // With no filter (value 0), the plain name is returned.
         string name = core.Attributes["name"].Value;
-        if (installFilter == null || installFilter.value == 0)
+        if (installFilter == null || installFilter.value == BKResources.InstallFull)
             return name;
         // Value 1 is the vertical filter and reads vgames; value 2 reads hgames.
-        XmlAttribute attr = core.Attributes[installFilter.value == 1 ? "vgames" : "hgames"];
+        XmlAttribute attr = core.Attributes[installFilter.value == BKResources.InstallVertical ? "vgames" : "hgames"];
         int count;
         if (attr is null || !int.TryParse(attr.Value, out count))
             return name;
@@ -691,12 +690,12 @@ public class BiosManager : MonoBehaviour
                 continue;
             // Ids 186 to 193 are local copy slots. Homebrew's table is loaded at most once per
             // call, and a negative baseId skips the slot.
-            if (id >= 186 && id < 194)
+            if (Homebrew.IsSlotId(id))
             {
                 // A local copy slot maps to its base game
                 if (local is null)
                     local = Homebrew.LoadLocal(configManager.GetComponent<ConfigManager>().cex);
-                id = local.slots[id - 186].baseId;
+                id = local.slots[id - BKResources.HomebrewFirst].baseId;
                 if (id < 0)
                     continue;
             }
@@ -714,9 +713,9 @@ public class BiosManager : MonoBehaviour
         // all cores show.
         int filter = 0;
         if (vertical && !horizontal)
-            filter = 1;
+            filter = BKResources.InstallVertical;
         else if (horizontal && !vertical)
-            filter = 2;
+            filter = BKResources.InstallHorizontal;
         // Set without notifying, so the listener neither logs nor prints a test plan for this
         // automatic change.
         installFilter.SetValueWithoutNotify(filter);
@@ -728,13 +727,13 @@ public class BiosManager : MonoBehaviour
     bool FilterKeepsCore(XmlNode core)
     {
         // With no filter, or no dropdown yet, every core stays.
-        if (installFilter == null || installFilter.value == 0)
+        if (installFilter == null || installFilter.value == BKResources.InstallFull)
             return true;
         if (core is null || core.Attributes["rot"] is null)
             return true; // keeping a core is the safe side of the filter
         // A rot of "hv" contains both letters, so it passes either filter.
         return core.Attributes["rot"].Value.ToLower()
-            .Contains(installFilter.value == 1 ? "v" : "h");
+            .Contains(installFilter.value == BKResources.InstallVertical ? "v" : "h");
     }
 
     // Test mode: replaces a board's FAT with h, v or hv games, no device needed
@@ -1037,7 +1036,7 @@ public class BiosManager : MonoBehaviour
         isACKRequest = true;
 
         // Send Acknowledge
-        if (configManager.GetComponent<ConfigManager>().GetComMethod() == 1)
+        if (configManager.GetComponent<ConfigManager>().GetComMethod() == BKResources.ComMethodSerial)
         {
             isBios76 = true;
             helper.SendByte(5); // Flush Xmodem
@@ -1145,7 +1144,7 @@ public class BiosManager : MonoBehaviour
 
             // Start download
             OpenDialog(updatePanel);
-            UpdateProgressBar(0.0f, "Downloading update files", "Please wait...");
+            UpdateProgressBar(0.0f, BKResources.UpdatesDownloadTitle, BKResources.UpdatesDownloading);
             isDownloading = true;
         }
         else
@@ -1282,10 +1281,10 @@ public class BiosManager : MonoBehaviour
                             // on each run.
                             count_msg = (++targetIdx + " of " + total);
 
-                            UpdateProgressBar(0.0f, "Installing update (keep app open)", "Uploading " + group_msg + " (" + count_msg + ")");
+                            UpdateProgressBar(0.0f, BKResources.UpdatesUploadTitle, "Uploading " + group_msg + " (" + count_msg + ")");
                         }
                         else
-                            UpdateProgressBar(0.0f, "Installing update (keep app open)", "Uploading bios...");
+                            UpdateProgressBar(0.0f, BKResources.UpdatesUploadTitle, BKResources.UpdatesBiosUpload);
 
                         string id = command.Attributes["target"].Value;
                         string url = (string)targets[id];
@@ -1337,13 +1336,12 @@ public class BiosManager : MonoBehaviour
                     if (!isBiosUpdate)
                     {
                         pkgVersion = updateID.ToString();
-                        infoPanel.GetComponentsInChildren<TMP_Text>()[0].text = "Firmware update installed.";
+                        infoPanel.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.UpdatesFirmUpdated;
                     }
                     else // Bios update requires restart !
                     {
                         biosVersion = biosID;
-                        infoPanel.GetComponentsInChildren<TMP_Text>()[0].text = ("Bios update installed. Please\n" +
-                            "exit and restart app.\n");
+                        infoPanel.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.UpdatesBiosUpdated;
                     }
                 }
                 else if (stream.isSendError)
@@ -1590,7 +1588,7 @@ public class BiosManager : MonoBehaviour
     private IEnumerator RepairRecoveryCoroutine()
     {
         OpenDialog(updatePanel);
-        UpdateProgressBar(0.0f, "Downloading update files", "Please wait...");
+        UpdateProgressBar(0.0f, BKResources.UpdatesDownloadTitle, BKResources.UpdatesDownloading);
         // Downloaded every time. A failed download leaves any older good copy in place, and that
         // copy is then used.
         yield return FetchRecovery();
@@ -1599,8 +1597,7 @@ public class BiosManager : MonoBehaviour
         if (!File.Exists(path))
         {
             CloseDialog(updatePanel);
-            infoPanel.GetComponentsInChildren<TMP_Text>()[0].text =
-                "Recovery core could not be downloaded.\n\nConnect to the Internet and\nrestart app, then try again.\n";
+            infoPanel.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.UpdatesRecoveryMissing;
             OpenDialog(infoPanel);
             yield break;
         }
@@ -1608,10 +1605,10 @@ public class BiosManager : MonoBehaviour
         // Let any running transfer finish before starting this one
         yield return new WaitUntil(() => !isCMDRequest && !isUpdateRequest && !isDownloadRequest);
 
-        UpdateProgressBar(0.0f, "Installing update (keep app open)", "Uploading Recovery core (1 of 1)");
+        UpdateProgressBar(0.0f, BKResources.UpdatesUploadTitle, "Uploading Recovery core (1 of 1)");
         // No CRC is passed, so none is checked or stored. 5124 blocks matches the size
         // ShowLoadDialogCoroutine gives a "save" command whose second field is 11.
-        DoUpdateRequest(path, "save 239,11", 5124, DefaultDownloadBar);
+        DoUpdateRequest(path, "save 239,11", BKResources.CoreSize, DefaultDownloadBar);
         yield return new WaitUntil(() => !isUpdateRequest);
 
         CloseDialog(updatePanel);
@@ -1635,7 +1632,7 @@ public class BiosManager : MonoBehaviour
     /// </summary>
     private string RecoveryPath()
     {
-        return Path.Combine(Application.persistentDataPath, "COBRAZ80_MIN.bin");
+        return Path.Combine(Application.persistentDataPath, BKResources.RecoveryFile);
     }
 
     /// <summary>
@@ -1647,7 +1644,7 @@ public class BiosManager : MonoBehaviour
         string path = RecoveryPath();
         string part = path + ".part"; // never overwrite a good copy with a bad download
         bool ok = false;
-        using (UnityWebRequest uwr = new UnityWebRequest(BKResources.recoveryURL, "GET"))
+        using (UnityWebRequest uwr = new UnityWebRequest(BKResources.recoveryURL, UnityWebRequest.kHttpVerbGET))
         {
             // A timeout of 20 s bounds the wait. The side file is removed if the request aborts.
             uwr.downloadHandler = new DownloadHandlerFile(part) { removeFileOnAbort = true };
@@ -1797,7 +1794,7 @@ public class BiosManager : MonoBehaviour
                 // versions are still read.
                 if (!isBiosUpdated)
                 {
-                    biosPanel.GetComponentInChildren<TMP_Text>().text = "Bios % update available".Replace("%", biosID.ToString().TrimStart('0'));
+                    biosPanel.GetComponentInChildren<TMP_Text>().text = BKResources.ComBiosVersion.Replace("%", biosID.ToString().TrimStart('0'));
                     bkManager.GetComponent<BKManager>().OpenDialog(biosPanel);
                     break;
                 }
@@ -1933,7 +1930,7 @@ public class BiosManager : MonoBehaviour
                 }
 
                 // Xmodem state 2 ends the send normally. A stall ends it too.
-                if(Xmodem.state == 2 || timeout == 1050)
+                if(Xmodem.state == 2 || timeout == BKResources.ComUpdateTimeout)
                 {
                     requestState = 3;
                     Xmodem.state = -1;
@@ -1959,7 +1956,7 @@ public class BiosManager : MonoBehaviour
                     }
                     // A stall leaves requestState at 3. State 3 then skips the CRC write, and
                     // RunUpdateScript sees the send error.
-                    if (timeout == 1050)
+                    if (timeout == BKResources.ComUpdateTimeout)
                     {
                         stream.isSendError = true;
                         break;
@@ -1972,7 +1969,7 @@ public class BiosManager : MonoBehaviour
             case 3: // Update CRC
 
                 requestState = 4;
-                if (cmdCRC != string.Empty && timeout != 1050)
+                if (cmdCRC != string.Empty && timeout != BKResources.ComUpdateTimeout)
                 {
                     SendCommand("set-pref " + cmdTarget + "," + cmdCRC);
                     break;
@@ -2109,7 +2106,7 @@ public class BiosManager : MonoBehaviour
     public int FatRecords()
     {
         // For example, bios 10 sends 128 records and bios 11 sends 255.
-        return biosVersion >= 11 ? 255 : 128;
+        return biosVersion >= BKResources.FatBios ? BKResources.FatRecords : BKResources.FatRecordsOld;
     }
 
     // True when the board answered get-fat2
@@ -2432,7 +2429,7 @@ public class BiosManager : MonoBehaviour
     IEnumerator DownloadFile(string key)
     {
         string url = (string)targets[key];
-        UnityWebRequest uwr = new UnityWebRequest(url, "GET");
+        UnityWebRequest uwr = new UnityWebRequest(url, UnityWebRequest.kHttpVerbGET);
         string path = GetTargetPath(key);
 
         // Creates the beta subfolder when needed. DownloadHandlerFile writes straight to the
@@ -2679,7 +2676,7 @@ public class BiosManager : MonoBehaviour
     private IEnumerator ShowLoadDialogCoroutine(string cmd)
     {
         // Show a load file dialog and wait for a response
-        yield return FileBrowser.WaitForLoadDialog(FileBrowser.PickMode.FilesAndFolders, true, null, null, "Select ZIP file(s)", "Select");
+        yield return FileBrowser.WaitForLoadDialog(FileBrowser.PickMode.FilesAndFolders, true, null, null, BKResources.GamesLoadTitle, BKResources.GamesLoadButton);
 
         // Only the first picked entry is uploaded.
         if (FileBrowser.Success)
@@ -2702,18 +2699,18 @@ public class BiosManager : MonoBehaviour
                 // A second field of 11 is a special size of 5124 blocks, the same as the recovery
                 // core upload.
                 if (tokens.Length > 1 && tokens[1].Trim().Equals("11"))
-                    blocks = 5124;
+                    blocks = BKResources.CoreSize;
                 else
                     blocks = 512 * System.Math.Max(1, sectors);
             }
             else if (cmd.Equals("update-config"))
                 blocks = ConfigBlocks(); // device config
             else if (cmd.Equals("update-fpga"))
-                blocks = 5124;
+                blocks = BKResources.CoreSize;
             else if (cmd.Equals("update-sys"))
-                blocks = 6656;
+                blocks = BKResources.SysSize;
             else if (cmd.Equals("update-bios"))
-                blocks = 11192;
+                blocks = BKResources.BiosSize;
 
             // No CRC is checked or stored for a terminal upload.
             DoUpdateRequest(path, cmd, blocks, DefaultDownloadBar);
@@ -2976,9 +2973,9 @@ public class BiosManager : MonoBehaviour
     public int ConfigBlocks()
     {
         // For example, bios 13 gives 1536 blocks for config transfers.
-        if (biosVersion >= 14) return 2048; // bios 14+
-        if (biosVersion >= 12) return 1536; // bios 12-13
-        return 1024;                        // earlier bios
+        if (biosVersion >= BKResources.ConfigBios4) return BKResources.ConfigSize; // bios 14+
+        if (biosVersion >= BKResources.ConfigBios3) return BKResources.ConfigSize3; // bios 12-13
+        return BKResources.ConfigSize2; // earlier bios
     }
 
     /// <summary>

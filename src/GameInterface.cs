@@ -203,9 +203,9 @@ public class GameInterface: MonoBehaviour {
 			// When downloads are needed, the elements stay disabled until DownloadFiles re-enables
 			// them and closes the dialog. Otherwise they are enabled at once.
 			if (binFiles.Count != 0) {
-				progressPanel.GetComponentsInChildren<TMP_Text>()[0].text = "Preparing game database...";
+				progressPanel.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.GamesInitMsg;
 				OpenDialog(progressPanel);
-				UpdateProgressBar(0.0f, "Downloading files...");
+				UpdateProgressBar(0.0f, BKResources.GamesDownloadMsg);
 				downloaded = 0;
 				StartCoroutine(DownloadFiles(url, binFiles));
 			}
@@ -254,7 +254,7 @@ public class GameInterface: MonoBehaviour {
 	public void ToggleInterface(bool enable) {
 		zipButton.GetComponent<CanvasGroup>().interactable = enable;
 		resetButton.GetComponent<CanvasGroup>().interactable = enable;
-		emptyText.GetComponent<TMP_Text>().text = (enable) ? "No games installed." : "Connect to see installed games.";
+		emptyText.GetComponent<TMP_Text>().text = (enable) ? BKResources.GamesEmpty : BKResources.GamesNoConnect;
 		emptyText.GetComponent<CanvasGroup>().alpha = (enable) ? 0f : 1f;
 		
 		// interfaceDisabled makes sure the reset runs only on the first disabled call, not every
@@ -550,8 +550,8 @@ public class GameInterface: MonoBehaviour {
 			syncState = 1;
 			bundled = 0;
 			OpenDialog(progressPanel);
-			progressPanel.GetComponentsInChildren<TMP_Text>()[0].text = "Syncing games (keep app open)";
-			UpdateProgressBar(0.0f, (addIDS.Count > 0) ? "Preparing games..." : "Removing games...");
+			progressPanel.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.GamesSyncMsg;
+			UpdateProgressBar(0.0f, (addIDS.Count > 0) ? BKResources.GamesPrepareMsg : BKResources.GamesRemoveMsg);
 			break;
 		case 1:
 			// Build one bundle at a time (yielding between games) so the UI stays responsive on large syncs.
@@ -576,10 +576,10 @@ public class GameInterface: MonoBehaviour {
 				}
 				// The real size is checked against the installed BIOS limit. Over 64 goes to the
 				// too-large list, otherwise to the BIOS-upgrade list, and the save is dropped.
-				int bekBlocks;
-				if (!blocks.Equals(string.Empty) && int.TryParse(blocks, out bekBlocks)
-						&& bekBlocks > BKResources.PackSectorLimit(biosManager.GetComponent<BiosManager>().biosVersion)) {
-					(bekBlocks > 64 ? packTooLarge : packNeedBios).Add(game.Attributes["title"].Value);
+				int packSectors;
+				if (!blocks.Equals(string.Empty) && int.TryParse(blocks, out packSectors)
+						&& packSectors > BKResources.PackSectorLimit(biosManager.GetComponent<BiosManager>().biosVersion)) {
+					(packSectors > BKResources.MaxPackSectors ? packTooLarge : packNeedBios).Add(game.Attributes["title"].Value);
 					blocks = string.Empty;
 				}
 				if (!blocks.Equals(string.Empty)) {
@@ -588,7 +588,7 @@ public class GameInterface: MonoBehaviour {
 					// Math.Max makes a "0" block count still add one sector to the space total.
 					neededSectors += Math.Max(1, int.Parse(blocks));
 				}
-				UpdateProgressBar((float)bundled / (float)addIDS.Count, "Preparing games...");
+				UpdateProgressBar((float)bundled / (float)addIDS.Count, BKResources.GamesPrepareMsg);
 				bundled++;
 			}
 			else {
@@ -610,7 +610,7 @@ public class GameInterface: MonoBehaviour {
 			// Known free space that the upload cannot fit: ask the BIOS "cat" for the sizes of the
 			// installed games, so the removals release their measured sizes.
 			if (removeIDS.Count > 0 && freeSectors >= 0 && neededSectors > freeSectors) {
-				UpdateProgressBar(0.0f, "Checking free space...");
+				UpdateProgressBar(0.0f, BKResources.GamesCheckMsg);
 				biosManager.GetComponent<BiosManager>().DoBiosRequest("cat");
 				syncState = 5;
 			}
@@ -648,7 +648,7 @@ public class GameInterface: MonoBehaviour {
 			}
 			syncState = 2;
 			if (removeIDS.Count > 0)
-				UpdateProgressBar(0.0f, "Removing games...");
+				UpdateProgressBar(0.0f, BKResources.GamesRemoveMsg);
 			break;
 		case 2:
 			// Wait for the previous command's response before sending the next one.
@@ -678,7 +678,7 @@ public class GameInterface: MonoBehaviour {
 				syncState = 3;
 				biosManager.GetComponent<BiosManager>().DoBiosRequest("spi-close");
 				CloseDialog(progressPanel);
-				infoPanel.GetComponentInChildren<TMP_Text>().text = (failedTitles.Count == 0) ? "Game list has been synced!" : "Game list has been synced!\nNot installed (files could not be prepared): " + FailedList();
+				infoPanel.GetComponentInChildren<TMP_Text>().text = (failedTitles.Count == 0) ? BKResources.GamesFinished : BKResources.GamesFinished + "\n" + BKResources.GamesNotBuilt + FailedList();
 				OpenDialog(infoPanel);
 			}
 			break;
@@ -704,7 +704,7 @@ public class GameInterface: MonoBehaviour {
 	/// in the scan list. Sets already listed are dropped, and the counts decide which dialog opens.
 	/// </summary>
 	IEnumerator ShowLoadDialogCoroutine() {
-		yield return FileBrowser.WaitForLoadDialog(FileBrowser.PickMode.FilesAndFolders, true, null, null, "Select ZIP file(s)", "Select");
+		yield return FileBrowser.WaitForLoadDialog(FileBrowser.PickMode.FilesAndFolders, true, null, null, BKResources.GamesLoadTitle, BKResources.GamesLoadButton);
 		
 		List<string> dirs = new List<string>();
 		
@@ -780,11 +780,11 @@ public class GameInterface: MonoBehaviour {
 				ShowRomDetails(romKey);
 			}
 			else if (removeList.Count > 0 && validSets.Count == 0 && invalidSets.Count == 0) {
-				infoPanel.GetComponentsInChildren<TMP_Text>()[0].text = "Game(s) have already been added/installed";
+				infoPanel.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.GamesDuplicateMsg;
 				OpenDialog(infoPanel);
 			}
 			else if (validSets.Count == 0 && invalidSets.Count == 0) {
-				infoPanel.GetComponentsInChildren<TMP_Text>()[0].text = "No matching romset(s) found.";
+				infoPanel.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.GamesNoRomsMsg;
 				OpenDialog(infoPanel);
 			}
 			else {
@@ -1002,8 +1002,8 @@ public class GameInterface: MonoBehaviour {
 	private bool HomebrewInstalled() {
 		string[] ids = configManager.GetComponent<ConfigManager>().GetFat();
 		// A null FAT counts as no homebrew installed.
-		for (int i = 0; i < 8; i++) {
-			if (ids != null && Array.IndexOf(ids, (186 + i).ToString()) >= 0)
+		for (int i = 0; i < BKResources.HomebrewSlots; i++) {
+			if (ids != null && Array.IndexOf(ids, (BKResources.HomebrewFirst + i).ToString()) >= 0)
 				return true;
 		}
 		return false;
@@ -1186,7 +1186,7 @@ public class GameInterface: MonoBehaviour {
 			if (sectors <= sectorLimit)
 				fit.Add(id);
 			else
-				(sectors > 64 ? tooLarge : needBios).Add(game.Attributes["title"]?.Value ?? id);
+				(sectors > BKResources.MaxPackSectors ? tooLarge : needBios).Add(game.Attributes["title"]?.Value ?? id);
 		}
 		return fit;
 	}
@@ -1198,9 +1198,9 @@ public class GameInterface: MonoBehaviour {
 	private string PackLimitMsg(List<string> needBios, List<string> tooLarge) {
 		List<string> msg = new List<string>();
 		if (needBios.Count > 0)
-			msg.Add("Needs BIOS 14 or later (pack over 48 sectors): " + string.Join(", ", needBios));
+			msg.Add(BKResources.GamesNeedBios + string.Join(", ", needBios));
 		if (tooLarge.Count > 0)
-			msg.Add("Too large to install (pack over 64 sectors): " + string.Join(", ", tooLarge));
+			msg.Add(BKResources.GamesTooLarge + string.Join(", ", tooLarge));
 		return string.Join("\n", msg);
 	}
 
@@ -1264,7 +1264,7 @@ public class GameInterface: MonoBehaviour {
 		
 		if (int.TryParse(id, out gameID) && BKResources.IsGameId(gameID)) {
 			// Homebrew slots (ids 186..193) are not listed.
-			if (gameID >= 186 && gameID < 194)
+			if (Homebrew.IsSlotId(gameID))
 				return null;
 			XmlNode game = manifest.GetGameByID(gameID);
 			if (game != null) {
@@ -1454,7 +1454,7 @@ public class GameInterface: MonoBehaviour {
 			string path = Path.Combine(Application.persistentDataPath, filename);
 			string part = path + ".part";
 			// No redirects: only status 200 with a valid filler file counts, so an error page never becomes a bin.
-			UnityWebRequest uwr = new UnityWebRequest(url.TrimEnd('/') + "/" + filename, "GET");
+			UnityWebRequest uwr = new UnityWebRequest(url.TrimEnd('/') + "/" + filename, UnityWebRequest.kHttpVerbGET);
 			uwr.redirectLimit = 0;
 			uwr.downloadHandler = new DownloadHandlerFile(part) { removeFileOnAbort = true };
             yield return uwr.SendWebRequest();

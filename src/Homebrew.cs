@@ -52,14 +52,14 @@ public static class Homebrew {
     }
 
     // slots take the ids 186..193
-    public static int SlotId(int k) { return 186 + k; }
+    public static int SlotId(int k) { return BKResources.HomebrewFirst + k; }
     /// <summary>
     /// Accepts exactly the eight ids SlotId gives for k = 0..7, so 186 and 193 pass and 194 fails.
     /// </summary>
-    public static bool IsSlotId(int id) { return id >= 186 && id < 194; }
+    public static bool IsSlotId(int id) { return id >= BKResources.HomebrewFirst && id < BKResources.HomebrewFirst + BKResources.HomebrewSlots; }
 
     // where slot k's title picture sits in its grx file
-    public static int ScreenOffset(int k) { return ((120 + k) % 8) * 0x2000; }
+    public static int ScreenOffset(int k) { return ((BKResources.HomebrewGrxFirst + k) % 8) * GrxCodec.BlockSize; }
 
     // the title picture for base game `baseId`, or null when there is none
     // (a placeholder or slot grx, missing files, or no valid picture)
@@ -108,7 +108,7 @@ public static class Homebrew {
             string img = localTarget("grx" + (packed ? grx / 16 + 1 : grx / 8 + 1).ToString("D2"));
             if (img == null) return null;
             byte[] page = File.ReadAllBytes(img);
-            byte[] raw = new byte[8192];
+            byte[] raw = new byte[GrxCodec.BlockSize];
             if (packed) {
                 // the picture's own section: its offset and its stored size
                 int q = 4 + (grx % 16) * 4;
@@ -125,9 +125,9 @@ public static class Homebrew {
             } else {
                 // Example: grx 37 in a plain file sits at (37 % 8) × 0x2000 = 0xa000, and the
                 // whole 8K must fit inside the file.
-                int o = (grx % 8) * 0x2000;
-                if (o + 0x2000 > page.Length) return null;
-                Array.Copy(page, o, raw, 0, 0x2000);
+                int offset = (grx % 8) * GrxCodec.BlockSize;
+                if (offset + GrxCodec.BlockSize > page.Length) return null;
+                Array.Copy(page, offset, raw, 0, GrxCodec.BlockSize);
             }
             return IsPicture(raw) ? raw : null;
         } catch (Exception ex) {
@@ -138,19 +138,19 @@ public static class Homebrew {
 
     // a valid picture: byte 2016 clear, some of 2017-2031 set, and the tail of
     // each 2K quarter clear
-    static bool IsPicture(byte[] b) {
-        // Rejects null input, any length other than 0x2000, and a set byte 2016.
-        if (b == null || b.Length != 0x2000 || b[2016] != 0) return false;
+    static bool IsPicture(byte[] block) {
+        // Rejects null input, any length other than the 0x2000 of a block, and a set byte 2016.
+        if (block == null || block.Length != GrxCodec.BlockSize || block[2016] != 0) return false;
         bool visible = false;
-        for (int i = 2017; i < 2032; i++) visible |= b[i] != 0;
+        for (int i = 2017; i < 2032; i++) visible |= block[i] != 0;
         if (!visible) return false;
         // The checked tails are bytes 2032-2047 of the first quarter and the last 32 bytes of each
         // of the other three quarters.
-        int[] disp = { 2032, 4064, 6112, 8160 };
+        int[] start = { 2032, 4064, 6112, 8160 };
         int[] end = { 2048, 4096, 6144, 8192 };
         for (int c = 0; c < 4; c++)
-            for (int i = disp[c]; i < end[c]; i++)
-                if (b[i] != 0) return false;
+            for (int i = start[c]; i < end[c]; i++)
+                if (block[i] != 0) return false;
         return true;
     }
 
@@ -207,10 +207,10 @@ public static class Homebrew {
     public static bool IsOffered(XmlNode game) {
         // The active attribute must be exactly "1".
         if (game.Attributes["active"] == null || game.Attributes["active"].Value != "1") return false;
-        foreach (XmlNode m in game.SelectNodes("rom")) {
+        foreach (XmlNode rom in game.SelectNodes("rom")) {
             // A rom name may list alternatives separated by '|'; any alternative found in
             // RomDecode.DecodedNames excludes the game.
-            foreach (string nm in m.Attributes["name"].Value.Split('|'))
+            foreach (string nm in rom.Attributes["name"].Value.Split('|'))
                 if (Array.IndexOf(RomDecode.DecodedNames, nm) >= 0) return false;
         }
         int id = GameId(game);
@@ -386,11 +386,11 @@ public static class Homebrew {
         } catch (Exception ex) { Debug.Log("Homebrew: local copy unreadable: " + ex.Message); }
         if (c == null || c.slots == null) c = new LocalCopy();
         // a shorter save keeps its slots' numbers; the missing ones start empty
-        else if (c.slots.Length < 8) {
-            var grown = new LocalSlot[8];
+        else if (c.slots.Length < BKResources.HomebrewSlots) {
+            var grown = new LocalSlot[BKResources.HomebrewSlots];
             Array.Copy(c.slots, grown, c.slots.Length);
             c.slots = grown;
-        } else if (c.slots.Length > 8) c = new LocalCopy();
+        } else if (c.slots.Length > BKResources.HomebrewSlots) c = new LocalCopy();
         // Fills every null entry, so callers always get exactly 8 non-null slots.
         for (int i = 0; i < c.slots.Length; i++) if (c.slots[i] == null) c.slots[i] = new LocalSlot();
         return c;
@@ -406,7 +406,7 @@ public static class Homebrew {
         /// <summary>
         /// Starts as 8 null entries until LoadLocal fills them.
         /// </summary>
-        public LocalSlot[] slots = new LocalSlot[8];
+        public LocalSlot[] slots = new LocalSlot[BKResources.HomebrewSlots];
     }
 
     public static string PackPath(string cex, int k) {

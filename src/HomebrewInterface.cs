@@ -279,7 +279,7 @@ public class HomebrewInterface : MonoBehaviour
         }
         catch (System.Exception e)
         {
-            Fail("Homebrew sync failed. Check the connection and try again.");
+            Fail(BKResources.HomebrewError);
             Debug.Log("Homebrew: " + e);
         }
         // The sequence ends only when the callback has queued nothing more.
@@ -377,7 +377,7 @@ public class HomebrewInterface : MonoBehaviour
         nameInput.onValidateInput += (text, index, ch) =>
         {
             ch = char.ToUpperInvariant(ch);
-            return "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789 .-+".IndexOf(ch) < 0 ? '\0' : ch;
+            return Homebrew.TitleChars.IndexOf(ch) < 0 ? '\0' : ch;
         };
     }
 
@@ -415,7 +415,7 @@ public class HomebrewInterface : MonoBehaviour
             // A running sequence ends as failed: its panel closes and its end callback runs.
             if (running)
             {
-                failure = "Homebrew sync failed. Check the connection and try again.";
+                failure = BKResources.HomebrewError;
                 EndSteps();
             }
         }
@@ -510,7 +510,7 @@ public class HomebrewInterface : MonoBehaviour
     {
         // The slot count depends on the reported BIOS version: 8 slots from version 14 on,
         // otherwise 4.
-        return bios.biosVersion >= 14 ? 8 : 4;
+        return bios.biosVersion >= BKResources.HomebrewSlotsBios ? BKResources.HomebrewSlots : BKResources.HomebrewSlotsBase;
     }
 
     /// <summary>
@@ -668,7 +668,7 @@ public class HomebrewInterface : MonoBehaviour
             ? string.Empty
             : "(" + entries.FindAll(e => e.Installed).Count + ")";
         emptyText.GetComponent<TMP_Text>().text = interfaceDisabled
-            ? "Connect to see installed homebrew." : "No homebrew installed.";
+            ? BKResources.HomebrewNoConnect : BKResources.HomebrewEmpty;
         emptyText.GetComponent<CanvasGroup>().alpha = interfaceDisabled || shown.Count == 0 ? 1.0f : 0.0f;
         helpText.GetComponent<CanvasGroup>().alpha = interfaceDisabled || shown.Count == 0 ? 0.0f : 1.0f;
     }
@@ -764,8 +764,8 @@ public class HomebrewInterface : MonoBehaviour
             configManager.GetComponent<ConfigManager>().SetFat(
                 bios.GetBiosResponseData(), bios.IsFatWide(), bios.FatRecords());
             ApplyFat();
-        }, label: "Reading homebrew...");
-        StartSteps("Reading homebrew...", null);
+        }, label: BKResources.HomebrewReadMsg);
+        StartSteps(BKResources.HomebrewReadMsg, null);
     }
 
     private void ApplyFat()
@@ -775,7 +775,7 @@ public class HomebrewInterface : MonoBehaviour
         // A slot counts as installed when its SlotId text appears in the file table. The rest of
         // the entry comes from the local store, so a slot written elsewhere shows with empty
         // fields.
-        for (int slot = 0; slot < 8; slot++)
+        for (int slot = 0; slot < BKResources.HomebrewSlots; slot++)
         {
             if (fat == null || System.Array.IndexOf(fat, Homebrew.SlotId(slot).ToString()) < 0)
             {
@@ -818,7 +818,7 @@ public class HomebrewInterface : MonoBehaviour
     private IEnumerator PickZip()
     {
         yield return FileBrowser.WaitForLoadDialog(FileBrowser.PickMode.Files, false, null, null,
-            "Select ZIP file(s)", "Select");
+            BKResources.GamesLoadTitle, BKResources.GamesLoadButton);
         if (!FileBrowser.Success)
         {
             yield break;
@@ -850,7 +850,7 @@ public class HomebrewInterface : MonoBehaviour
         catch (System.Exception e)
         {
             Debug.Log("Homebrew: " + e);
-            ShowInfo("No matching romset(s) found.");
+            ShowInfo(BKResources.GamesNoRomsMsg);
             yield break;
         }
 
@@ -863,7 +863,7 @@ public class HomebrewInterface : MonoBehaviour
         List<Homebrew.Match> matches = Homebrew.FindBases(manifest.manifest, names).FindAll(m => m.missing.Count == 0);
         if (matches.Count == 0)
         {
-            ShowInfo("No matching romset(s) found.");
+            ShowInfo(BKResources.GamesNoRomsMsg);
             yield break;
         }
         // The free slot is checked again because the list may have changed while the browser was
@@ -910,8 +910,8 @@ public class HomebrewInterface : MonoBehaviour
         // rejected with the size message.
         if (blocks == 0 || blocks > MaxBlocks)
         {
-            ShowInfo(blocks == 0 ? "No matching romset(s) found."
-                : "This game is larger than a game slot (48 sectors).");
+            ShowInfo(blocks == 0 ? BKResources.GamesNoRomsMsg
+                : BKResources.HomebrewTooBig);
             return false;
         }
         return true;
@@ -933,9 +933,9 @@ public class HomebrewInterface : MonoBehaviour
         }
         e.flip = !e.flip;
         // A turned game's name is limited to 15 characters.
-        if (e.flip && e.title.Length > 15)
+        if (e.flip && e.title.Length > Homebrew.TitleLen)
         {
-            e.title = e.title.Substring(0, 15).TrimEnd();
+            e.title = e.title.Substring(0, Homebrew.TitleLen).TrimEnd();
         }
         // A stored picture is re-encoded from its source image with the saved options. When that
         // is not possible, the image reference is dropped as well, so DefaultBlock is used from
@@ -1159,7 +1159,7 @@ public class HomebrewInterface : MonoBehaviour
         {
             // If the logo cannot be read, a blank block of the same 8192 bytes that Sync copies is
             // returned.
-            return new byte[8192];
+            return new byte[GrxCodec.BlockSize];
         }
         return GrxCodec.Convert(logo.GetPixels32(), logo.width, logo.height, horizontal, FitOptions()).block;
     }
@@ -1179,8 +1179,8 @@ public class HomebrewInterface : MonoBehaviour
 
         // Both layouts are indexed by slot and sized for the largest slot count. final holds who
         // will be in each slot, and previous holds who was in it.
-        Entry[] final = new Entry[8];
-        Entry[] previous = new Entry[8];
+        Entry[] final = new Entry[BKResources.HomebrewSlots];
+        Entry[] previous = new Entry[BKResources.HomebrewSlots];
         foreach (Entry e in entries)
         {
             if (e.Live)
@@ -1240,7 +1240,7 @@ public class HomebrewInterface : MonoBehaviour
             Entry e = final[slot];
             if (e.pack == null || !System.IO.File.Exists(e.pack))
             {
-                ShowInfo("Homebrew sync failed. Check the connection and try again.");
+                ShowInfo(BKResources.HomebrewError);
                 return;
             }
             packs[slot] = System.IO.Path.Combine(Homebrew.Dir, "sync" + slot + ".bin");
@@ -1286,7 +1286,7 @@ public class HomebrewInterface : MonoBehaviour
                     } });
                     Insert(more);
                 }
-            }, label: "Checking free space...");
+            }, label: BKResources.HomebrewCheckMsg);
         }
 
         Add(Kind.Action, null, () =>
@@ -1305,7 +1305,7 @@ public class HomebrewInterface : MonoBehaviour
             List<Step> more = new List<Step>();
             foreach (int slot in erase)
             {
-                more.Add(new Step { kind = Kind.Bios, cmd = "erase " + Homebrew.SlotId(slot) + ",1", label = "Removing homebrew..." });
+                more.Add(new Step { kind = Kind.Bios, cmd = "erase " + Homebrew.SlotId(slot) + ",1", label = BKResources.HomebrewRemoveMsg });
             }
             for (int n = 0; n < upload.Count; n++)
             {
@@ -1314,7 +1314,7 @@ public class HomebrewInterface : MonoBehaviour
                     + final[slot].blocks, path = packs[slot], size = 512 * final[slot].blocks,
                     label = "Uploading homebrew (" + (n + 1) + " of " + upload.Count + ")" });
             }
-            string label = "Updating menu names...";
+            string label = BKResources.HomebrewNamesMsg;
             foreach (int slot in cleared)
             {
                 // A cleared slot has its menu pref set to 0.
@@ -1335,7 +1335,7 @@ public class HomebrewInterface : MonoBehaviour
             // sent back with update-sector.
             if (pictures.Count > 0)
             {
-                int sector = 47;
+                int sector = Homebrew.ScreenSector;
                 string path = System.IO.Path.Combine(Homebrew.Dir, "sector" + sector + ".bin");
                 string outPath = System.IO.Path.Combine(Homebrew.Dir, "sector" + sector + "_out.bin");
                 more.Add(new Step { kind = Kind.Bios, cmd = "spi-init" });
@@ -1346,7 +1346,7 @@ public class HomebrewInterface : MonoBehaviour
                     byte[] bytes = System.IO.File.ReadAllBytes(path);
                     foreach (int slot in pictures)
                     {
-                        System.Array.Copy(final[slot].grx ?? DefaultBlock(final[slot]), 0, bytes, Homebrew.ScreenOffset(slot), 8192);
+                        System.Array.Copy(final[slot].grx ?? DefaultBlock(final[slot]), 0, bytes, Homebrew.ScreenOffset(slot), GrxCodec.BlockSize);
                     }
                     System.IO.File.WriteAllBytes(outPath, bytes);
                 } });
@@ -1401,13 +1401,13 @@ public class HomebrewInterface : MonoBehaviour
         });
         // A closing spi-close ends the sequence after the final file-table read.
         Add(Kind.Bios, "spi-close");
-        StartSteps("Syncing homebrew\n(keep app open)", () =>
+        StartSteps(BKResources.HomebrewSyncMsg, () =>
         {
             // On success the page already shows the board's new table, applied by the get-fat
             // step.
             if (failure == null)
             {
-                ShowInfo("Homebrew list has been synced!");
+                ShowInfo(BKResources.HomebrewFinished);
             }
             else
             {
