@@ -455,7 +455,7 @@ public class BKManager : MonoBehaviour {
             Debug.Log("Found: " + name);
 
             // Add the device to a grid list of buttons
-            GameObject button = Instantiate(prefab) as GameObject;
+            GameObject button = Instantiate(prefab);
             deviceButtons.Add(button);
 
             button.transform.SetParent(deviceContainer.transform, false);
@@ -564,16 +564,16 @@ public class BKManager : MonoBehaviour {
 
     private void ShowPairDialog() {
 
-        GameObject txt1 = GameObject.Find("PairText");
-        txt1.GetComponentsInChildren<TMP_Text>()[0].alpha = 1f;
+        GameObject pairText = GameObject.Find("PairText");
+        pairText.GetComponentsInChildren<TMP_Text>()[0].alpha = 1f;
         // Each 'N' in the text becomes the device count as a character; for counts 0 to 9 this is
         // the digit, e.g. 3 + 0x30 gives '3'.
-        txt1.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.ComWinDiscovered.Replace('N', (char) (deviceCount + 0x30));
-        txt1.GetComponentsInChildren<TMP_Text>()[1].alpha = 0f;
+        pairText.GetComponentsInChildren<TMP_Text>()[0].text = BKResources.ComWinDiscovered.Replace('N', (char) (deviceCount + 0x30));
+        pairText.GetComponentsInChildren<TMP_Text>()[1].alpha = 0f;
 
-        GameObject txt2 = GameObject.Find("ConnectButton").gameObject;
-        txt2.GetComponentInChildren<TMP_Text>().text = BKResources.ComConnect;
-        txt2.GetComponent<Button>().interactable = true;
+        GameObject pairConnect = GameObject.Find("ConnectButton");
+        pairConnect.GetComponentInChildren<TMP_Text>().text = BKResources.ComConnect;
+        pairConnect.GetComponent<Button>().interactable = true;
 
         // The panel is shown through its Animator without calling DisableElements; OnScanComplete
         // disables the elements right after this.
@@ -582,15 +582,15 @@ public class BKManager : MonoBehaviour {
 
     private void ShowSearchDialog() {
 
-        GameObject txt1 = GameObject.Find("PairText");
+        GameObject pairText = GameObject.Find("PairText");
         // The labels swap so that the second PairText label, the one used when nothing was found,
         // is the visible one.
-        txt1.GetComponentsInChildren<TMP_Text>()[0].alpha = 0f;
-        txt1.GetComponentsInChildren<TMP_Text>()[1].alpha = 1f;
+        pairText.GetComponentsInChildren<TMP_Text>()[0].alpha = 0f;
+        pairText.GetComponentsInChildren<TMP_Text>()[1].alpha = 1f;
 
-        GameObject txt2 = GameObject.Find("ConnectButton").gameObject;
-        txt2.GetComponentInChildren<TMP_Text>().text = "SEARCH";
-        txt2.GetComponent<Button>().interactable = true;
+        GameObject pairConnect = GameObject.Find("ConnectButton");
+        pairConnect.GetComponentInChildren<TMP_Text>().text = "SEARCH";
+        pairConnect.GetComponent<Button>().interactable = true;
 
         pairPanel.GetComponent<Animator>().SetBool("isHidden", false);
     }

@@ -31,7 +31,7 @@ public class BKStreamManager : MonoBehaviour {
     /// bytes when receiving, and ReceiveData may enlarge it.
     /// </summary>
     private byte[] buffer = new byte[532];
-    public byte mode = (byte) 1; // packet size mode: 1 = 128, 2 = 256, 3 = 512 bytes
+    public byte mode = 1; // packet size mode: 1 = 128, 2 = 256, 3 = 512 bytes
 
     public bool receiveComplete { get; private set; }
 
@@ -142,11 +142,11 @@ public class BKStreamManager : MonoBehaviour {
                 int amt = 0;
                 // Loops because Read can return fewer bytes than asked for; 0 means end of file.
                 while ((amt < (128 * multipleBy)) && (fs != null)) {
-                    int b = fs.Read(buffer, amt, (128 * multipleBy) - amt);
-                    if (b == 0) {
+                    int read = fs.Read(buffer, amt, (128 * multipleBy) - amt);
+                    if (read == 0) {
                         break;
                     }
-                    amt += b;
+                    amt += read;
                 }
 
                 if (amt != 128 * multipleBy) {
@@ -221,7 +221,7 @@ public class BKStreamManager : MonoBehaviour {
         if (Xmodem.state == 2) {
             receiveComplete = true;
             // Each stored page is 256 bytes, so 10 pages give receivedBytes = 2560.
-            receivedBytes = ((pageIdx) * 256);
+            receivedBytes = pageIdx * 256;
             pageIdx = 0;
         } else if ((Xmodem.packet == 1) && (Xmodem.bank == 0)) {
             int ptr = (pageIdx++) * 256;

@@ -520,12 +520,12 @@ public class BiosManager : MonoBehaviour
     /// </summary>
     void ToggleUpdateInfo()
     {
-        int v1;
-        int.TryParse(pkgVersion, out v1);
-        firmInfo.GetComponentsInChildren<TMP_Text>()[1].text = v1.ToString();
+        int pkg;
+        int.TryParse(pkgVersion, out pkg);
+        firmInfo.GetComponentsInChildren<TMP_Text>()[1].text = pkg.ToString();
         biosInfo.GetComponentsInChildren<TMP_Text>()[1].text = biosVersion.ToString();
 
-        if(v1 >= updateID)
+        if(pkg >= updateID)
         {
             firmInfo.GetComponentsInChildren<TMP_Text>()[3].text = BKResources.UpdatesButtonReinstall;
             firmInfo.GetComponentsInChildren<TMP_Text>()[2].text = BKResources.UpdatesFirmReinstall;
@@ -980,10 +980,8 @@ public class BiosManager : MonoBehaviour
     /// </summary>
     void ToggleViewActions()
     {
-        Transform tr = optionsPanel.transform.GetChild(0).Find("CheckAll");
-        GameObject check = tr.gameObject;
-        tr = optionsPanel.transform.GetChild(0).Find("UncheckAll");
-        GameObject uncheck = tr.gameObject;
+        GameObject check = optionsPanel.transform.GetChild(0).Find("CheckAll").gameObject;
+        GameObject uncheck = optionsPanel.transform.GetChild(0).Find("UncheckAll").gameObject;
         int total = 0, count = 0;
         foreach (GameObject obj in optionsButtons)
         {
@@ -1216,8 +1214,7 @@ public class BiosManager : MonoBehaviour
                 foreach (string key in keys)
                 {
                     // Ensure file paths are set
-                    string filePath = GetTargetPath(key);
-                    targets[key] = filePath;
+                    targets[key] = GetTargetPath(key);
                 }
 
                 scriptState = 1;
@@ -2322,7 +2319,7 @@ public class BiosManager : MonoBehaviour
                         return;
                     }
                     // Send command
-                    cmdBuffer[0] = (byte)cmdString.ToCharArray()[cmdIdx++];
+                    cmdBuffer[0] = (byte)cmdString[cmdIdx++];
                     helper.SendData(cmdBuffer);
                     return;
                 }
@@ -2356,7 +2353,7 @@ public class BiosManager : MonoBehaviour
                         // then trimmed of the prompt and whitespace.
                         string responseData = helper.ReadString();
                         cmdResponse += responseData;
-                        if (responseData.ToCharArray()[responseData.Length - 1] == '>')
+                        if (responseData[responseData.Length - 1] == '>')
                         {
                             isCMDRequest = false;
                             cmdResponse = cmdResponse.TrimEnd('>').Trim();
@@ -2417,7 +2414,7 @@ public class BiosManager : MonoBehaviour
             // board answers.
             cmdIdx = 0;
             cmdSent = false;
-            cmdBuffer[0] = (byte)cmdString.ToCharArray()[cmdIdx++];
+            cmdBuffer[0] = (byte)cmdString[cmdIdx++];
             helper.SendData(cmdBuffer);
         }
     }
@@ -2497,8 +2494,8 @@ public class BiosManager : MonoBehaviour
         string[] tokens = crc_str.Split(',', System.StringSplitOptions.None);
         try
         {
-            int v1 = int.Parse(tokens[0]);
-            int v2 = int.Parse(tokens[1]);
+            int expectedLow = int.Parse(tokens[0]);
+            int expectedHigh = int.Parse(tokens[1]);
             int filesize = (int)FileBrowserHelpers.GetFilesize(path);
             using (FileStream file = File.OpenRead(path))
             {
@@ -2524,7 +2521,7 @@ public class BiosManager : MonoBehaviour
 
             // Malformed CRC text or a read error lands in the catch and returns false, which
             // DownloadFile treats as a failed file.
-            if ((v1 == vl) && (v2 == vh))
+            if ((expectedLow == vl) && (expectedHigh == vh))
                 return true;
         }
         catch(System.Exception ex)
@@ -2547,7 +2544,7 @@ public class BiosManager : MonoBehaviour
         {
             // Each byte is XORed into the high byte, then 8 shift steps apply the polynomial
             // whenever bit 15 is set.
-            crc = crc ^ (int)buffer[ptr++] << 8;
+            crc = crc ^ buffer[ptr++] << 8;
             i = 8;
             do
             {
@@ -2934,12 +2931,12 @@ public class BiosManager : MonoBehaviour
     /// Parses the vn reply and, as a side effect, switches to whole-command mode and sets the
     /// stream speed for newer bios versions.
     /// </summary>
-    private int GetBiosVersion(string version)
+    private int GetBiosVersion(string reply)
     {
         float v;
         // Text after the first '-' is dropped and the banner removed. A reply ending in "
         // 14.2-abc" gives 14.2, and the version returned is 14.
-        float.TryParse(version.Split('-', System.StringSplitOptions.None)[0].Replace("BitKit Bios", string.Empty).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+        float.TryParse(reply.Split('-', System.StringSplitOptions.None)[0].Replace("BitKit Bios", string.Empty).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v);
         // Above 7.5, commands go in one piece. Serial uses mode 3, TCP the configured speed, and
         // anything else mode 2.
         if (v > 7.5f)

@@ -184,10 +184,10 @@ public class GameInterface: MonoBehaviour {
 			// Rebuild the filler CRC table from the manifest
 			RomDecode.fillerCrcs.Clear();
 			XmlNodeList fillerNodes = manifest.manifest.SelectNodes("//manifest/game/rom[starts-with(@name,\"=\")]");
-			foreach (XmlNode roleNode in fillerNodes) {
-				string rName = roleNode.Attributes["name"].Value.Replace("=", string.Empty);
-				if (!RomDecode.zeropad.ContainsKey(rName) && !GfxDedup.IsPart(rName) && roleNode.Attributes["crc"] != null)
-					RomDecode.fillerCrcs[rName] = roleNode.Attributes["crc"].Value;
+			foreach (XmlNode fillerNode in fillerNodes) {
+				string fillerName = fillerNode.Attributes["name"].Value.Replace("=", string.Empty);
+				if (!RomDecode.zeropad.ContainsKey(fillerName) && !GfxDedup.IsPart(fillerName) && fillerNode.Attributes["crc"] != null)
+					RomDecode.fillerCrcs[fillerName] = fillerNode.Attributes["crc"].Value;
 			}
 			foreach (XmlNode rom in fillerNodes) {
 				// binFiles is deduplicated because several games share a filler. A file is queued
@@ -305,10 +305,10 @@ public class GameInterface: MonoBehaviour {
 		ToggleViewActions();
 	}
 
-	private void ToggleOptionRow(GameObject obj, bool b) {
-        obj.transform.Find("RemoveButton").gameObject.SetActive(b);
-        obj.transform.Find("SortUpButton").gameObject.SetActive(b);
-        obj.transform.Find("SortDownButton").gameObject.SetActive(b);
+	private void ToggleOptionRow(GameObject obj, bool show) {
+        obj.transform.Find("RemoveButton").gameObject.SetActive(show);
+        obj.transform.Find("SortUpButton").gameObject.SetActive(show);
+        obj.transform.Find("SortDownButton").gameObject.SetActive(show);
 	}
 
 	/// <summary>
@@ -714,18 +714,18 @@ public class GameInterface: MonoBehaviour {
 		
 		if (FileBrowser.Success) {
 			for (int i = 0; i < FileBrowser.Result.Length; i++) {
-				string[] fileInfo = FileBrowserHelpers.GetFilename(FileBrowser.Result[i]).Split(".");
-				string zipDir = UnzipFile(FileBrowser.Result[i], fileInfo[0]);
+				string[] nameParts = FileBrowserHelpers.GetFilename(FileBrowser.Result[i]).Split(".");
+				string zipDir = UnzipFile(FileBrowser.Result[i], nameParts[0]);
 				
 				if (!zipDir.Equals(string.Empty)) {
-					dirs.Add(fileInfo[0]);
+					dirs.Add(nameParts[0]);
 					
 					//Check if extracted folder has sub zip files, if so, unzip the subfolders
 					//i.e. rom/bemani/games/MAME_ROM_ARCADE.zip
 					try {
 						foreach (FileSystemEntry entry in FileBrowserHelpers.GetEntriesInDirectory(zipDir, true)) {
 							if (entry.Extension.ToLower().Equals(".zip")) {
-								dirs.Remove(fileInfo[0]);
+								dirs.Remove(nameParts[0]);
 								string subfolder = entry.Name.Replace(entry.Extension, string.Empty);
 								string subzipDir = UnzipFile(entry.Path, subfolder);
 								
@@ -809,7 +809,7 @@ public class GameInterface: MonoBehaviour {
 		List<string> tooLarge = new List<string>();
 		foreach (var obj in availableButtons) {
 			var toggle = obj.GetComponentInChildren<Toggle>();
-			if (toggle != null && toggle.GetComponentInChildren<Toggle>().isOn) {
+			if (toggle != null && toggle.isOn) {
 				string id = GetOptionID(obj);
 				List<string> one = new List<string>();
 				one.Add(id);
@@ -989,8 +989,8 @@ public class GameInterface: MonoBehaviour {
 		}
 		// Removal ids are decimal strings, matched against the numeric slot keys.
 		foreach (string id in removeIDS) {
-			int num, size;
-			if (int.TryParse(id, out num) && slots.TryGetValue(num, out size))
+			int slotId, size;
+			if (int.TryParse(id, out slotId) && slots.TryGetValue(slotId, out size))
 				released += size;
 			else
 				released += GetGameBlocks(id);
@@ -1025,7 +1025,6 @@ public class GameInterface: MonoBehaviour {
 		// and any failure returns an empty string, which callers skip.
 		if (path.ToLower().Contains(".zip")) {
 			try {
-				string zipPath = path;
 				string destFolder = Path.Combine(Application.persistentDataPath, "roms/" + dirname);
 				
 				if (Directory.Exists(destFolder))
@@ -1033,7 +1032,7 @@ public class GameInterface: MonoBehaviour {
 
 				Directory.CreateDirectory(destFolder);
 				
-				ZipFile.ExtractToDirectory(zipPath, destFolder);
+				ZipFile.ExtractToDirectory(path, destFolder);
 				
 				return destFolder;
 			}
@@ -1245,12 +1244,12 @@ public class GameInterface: MonoBehaviour {
 	/// Counts added rows as well as installed ones, since both live in installedButtons.
 	/// </summary>
 	private bool IsGameListed(string id) {
-		List<string> iDS = new List<string>();
+		List<string> ids = new List<string>();
 		foreach (GameObject obj in installedButtons) {
-			iDS.Add(GetOptionID(obj));
+			ids.Add(GetOptionID(obj));
 		}
 		
-		return iDS.Contains(id);
+		return ids.Contains(id);
 	}
 	
 	/// <summary>
@@ -1381,10 +1380,10 @@ public class GameInterface: MonoBehaviour {
 	/// </summary>
 	private class SortByAlpha : IComparer<GameObject> {
 		public int Compare(GameObject a, GameObject b) {
-			string aid = a.GetComponentsInChildren<TMP_Text>()[0].text;
-			string bid = b.GetComponentsInChildren<TMP_Text>()[0].text;
+			string aText = a.GetComponentsInChildren<TMP_Text>()[0].text;
+			string bText = b.GetComponentsInChildren<TMP_Text>()[0].text;
 
-			return aid.CompareTo(bid);
+			return aText.CompareTo(bText);
 		}
 	}
 

@@ -77,13 +77,13 @@ public static class GfxDedup
         // none listed throws.
         string[] maxes = game.Attributes["dedupmax"] != null ? game.Attributes["dedupmax"].Value.Split(',') : new string[0];
         List<byte[]> banks = Banks(game, read);
-        int parts = 0;
+        int tableSize = 0;
         foreach (byte[] bank in banks)
         {
             if (bank.Length % Block != 0) throw new Exception("dedup: a bank is not whole blocks");
-            parts += bank.Length / Block * 2;
+            tableSize += bank.Length / Block * 2;
         }
-        byte[] all = new byte[parts];
+        byte[] all = new byte[tableSize];
         int at = 0;
         for (int b = 0; b < banks.Count; b++)
         {
@@ -240,11 +240,11 @@ public static class GfxDedup
             throw new Exception("tiledd: three tile planes of one size");
         // Tiles take 8 bytes per plane: a 32768-byte plane gives 4096 tiles, 256 blocks and a
         // 512-byte table. A tile count not divisible by 16 makes the last block read past the end.
-        int rows = planes[0].Length / 8;
+        int tiles = planes[0].Length / 8;
         Dictionary<string, int> seen = new Dictionary<string, int>();
         List<byte> table = new List<byte>();
         byte[] block = new byte[384];
-        for (int t = 0; t < rows; t += 16)
+        for (int t = 0; t < tiles; t += 16)
         {
             for (int r = 0; r < 16; r++)
                 for (int p = 0; p < 8; p++)

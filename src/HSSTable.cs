@@ -263,8 +263,7 @@ public class HSSTable
         int romID = BKResources.IndexToId(page[0]-1);
         // Logs the whole page as dash-separated hex in brackets, e.g. bytes 01 23 45 give
         // "[01-23-45]".
-        string pdata = "[" + System.BitConverter.ToString(page) + "]";
-        Debug.Log(pdata);
+        Debug.Log("[" + BitConverter.ToString(page) + "]");
 
         int offset = 1;
 
@@ -448,7 +447,7 @@ public class HSSTable
         // HashSet.Add returns false for an id already warned, which ends the call.
         if (!badPages.Add(romID)) return;
         string title = game.Attributes["title"].Value;
-        UnityEngine.Debug.LogWarning(
+        Debug.LogWarning(
             "HSS " + romID + " " + title + ": " + why);
     }
 
@@ -461,9 +460,9 @@ public class HSSTable
     /// <param name="b3">Byte 3.</param>
     /// <param name="b4">Byte 4.</param>
     /// <param name="length">length.</param>
-    /// <param name="nbase">multiplier.</param>
-    private int ParseBCD(int b1, int b2, int b3, int b4, int length, int nbase) {
-        // With length 3, nbase 10 and bytes 0x01, 0x23, 0x45, the pairs 1, 23 and 45 give 100000 +
+    /// <param name="multiplier">Multiplier.</param>
+    private int ParseBCD(int b1, int b2, int b3, int b4, int length, int multiplier) {
+        // With length 3, multiplier 10 and bytes 0x01, 0x23, 0x45, the pairs 1, 23 and 45 give 100000 +
         // 23000 + 450 = 123450.
         int digit1 = BCD(b1);
         int digit2 = BCD(b2);
@@ -475,12 +474,12 @@ public class HSSTable
             return -1;
         }
         if (length == 4) {
-            return digit1 * nbase * 1000000 + digit2 * nbase * 10000 + digit3 * nbase  * 100+ digit4 * nbase;
+            return digit1 * multiplier * 1000000 + digit2 * multiplier * 10000 + digit3 * multiplier  * 100+ digit4 * multiplier;
         } else if (length == 3) {
-            return digit1 * nbase * 10000 + digit2 * nbase * 100 + digit3 * nbase;
+            return digit1 * multiplier * 10000 + digit2 * multiplier * 100 + digit3 * multiplier;
         } else {
             // Any length other than 3 or 4 uses only the first two pairs.
-            return digit1 * nbase * 100 + digit2 * nbase;
+            return digit1 * multiplier * 100 + digit2 * multiplier;
         }
     }
 

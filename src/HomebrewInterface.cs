@@ -271,11 +271,11 @@ public class HomebrewInterface : MonoBehaviour
     /// </summary>
     private void Finish()
     {
-        Step done = current;
+        Step step = current;
         current = null;
         try
         {
-            done.done?.Invoke();
+            step.done?.Invoke();
         }
         catch (System.Exception e)
         {
@@ -801,7 +801,7 @@ public class HomebrewInterface : MonoBehaviour
         DrawList();
     }
 
-    // Add: pick a ZIP, tags match against the manifest, first complete base wins.
+    // Picks a ZIP; the first base game whose roms it completes is added.
     public void AddZip()
     {
         if (Busy || interfaceDisabled || FreeSlot() < 0)
@@ -917,7 +917,6 @@ public class HomebrewInterface : MonoBehaviour
         return true;
     }
 
-    // Turn: flips the orientation and redraws the stored picture for it.
     private bool Horizontal(Entry e)
     {
         // The flip flag inverts the base game's own orientation: a horizontal game with flip set
@@ -925,6 +924,7 @@ public class HomebrewInterface : MonoBehaviour
         return Homebrew.IsHorizontal(BaseGame(e)) != e.flip;
     }
 
+    // Flips the orientation and redraws the stored picture for it.
     private void Turn(Entry e)
     {
         if (Busy)
@@ -1134,14 +1134,13 @@ public class HomebrewInterface : MonoBehaviour
             // written.
             block = dialogEntry.grx ?? DefaultBlock(dialogEntry);
         }
-        byte[] pixels, opacity;
-        pixels = GrxCodec.Decode(block, horizontal, out opacity);
+        byte[] pixels, palette;
+        pixels = GrxCodec.Decode(block, horizontal, out palette);
         RawImage view = previewImage.GetComponent<RawImage>();
         view.color = Color.white;
-        view.texture = GrxCodec.Preview(pixels, opacity, horizontal, 3);
-        string limit = "Best: " + GrxCodec.Width(horizontal) + " x " + GrxCodec.Height(horizontal)
+        view.texture = GrxCodec.Preview(pixels, palette, horizontal, 3);
+        addNote.GetComponent<TMP_Text>().text = "Best: " + GrxCodec.Width(horizontal) + " x " + GrxCodec.Height(horizontal)
             + ", up to 16 colours,\nBlack background or transparent PNG.\nOther sizes are scaled to fit.";
-        addNote.GetComponent<TMP_Text>().text = limit;
     }
 
     private byte[] DefaultBlock(Entry e)
